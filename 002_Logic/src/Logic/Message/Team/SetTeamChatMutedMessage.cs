@@ -1,0 +1,34 @@
+using System.Buffers;
+using Telrarix.Laser.Logic.Helper;
+using Telrarix.Laser.Logic.Message.Alliance;
+using Telrarix.Laser.Logic.Message.Battle;
+using Telrarix.Laser.Logic.Message.Security;
+using Telrarix.Laser.Logic.Stream;
+using Telrarix.Laser.Titan.Debug;
+using Telrarix.Laser.Titan.DataStream;
+using Telrarix.Laser.Titan.Math;
+using Telrarix.Laser.Titan.Util;
+using Telrarix.Laser.Logic.Data;
+using Telrarix.Laser.Logic.Data.Helper;
+
+namespace Telrarix.Laser.Logic.Message.Team
+{
+    public class SetTeamChatMutedMessage : GameMessage
+    {
+        public bool State;
+        public override void Decode()
+        {
+            State = Stream.ReadBoolean();
+        }
+
+        public override int GetMessageType()
+        {
+            return 14778;
+        }
+
+        public override int GetServiceNodeType()
+        {
+            return 9;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Telrarix.Laser.Server.Message;
+
+public class Static
+{
+    public static int USeed = 0;
+}
