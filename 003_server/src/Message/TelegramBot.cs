@@ -8,7 +8,6 @@ using Telrarix.Laser.Server.Database;
 using Telrarix.Laser.Server.Database.Models;
 using Telrarix.Laser.Server.Handler;
 using Telrarix.Laser.Server.Logic.Game;
-using Telrarix.Laser.Server.Logic.Mail;
 using Telrarix.Laser.Server.Networking.Session;
 using Telrarix.Laser.Server.Settings;
 using Telegram.Bot;
@@ -20,14 +19,9 @@ using System.Runtime.CompilerServices;
 using Telrarix.Laser.Logic.Command.Home;
 using Telrarix.Laser.Logic.Home;
 using Telrarix.Laser.Logic.Message.Home;
-using Telrarix.Laser.Logic.Mail;
 using Telrarix.Laser.Logic.Util;
 using Telrarix.Laser.Titan.DataStream;
-using Telrarix.Laser.Titan.Util;
-using Telrarix.Laser.Logic.Util.Sha256;
 using Telrarix.Laser.Logic.Home.Items;
-using Telrarix.Laser.Server.Game.Notifications;
-using HomeModeMailInbox = Telrarix.Laser.Server.Logic.Mail.HomeModeMailInbox;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 
 namespace Telrarix.Laser.Server.Message
@@ -91,7 +85,7 @@ namespace Telrarix.Laser.Server.Message
                         }
 
                         if (BotClient != null)
-                            await BotClient.SendTextMessageAsync(paymentState.UserId,
+                            await BotClient.SendMessage(paymentState.UserId,
                                 $"✅ <b>Платёж подтверждён</b>\n\n" +
                                 $"Товар <b>{(Escape(GetProductName(paymentState.ProductType, paymentState.Amount)))}</b> зачислен на <code>{(Escape(paymentState.Tag))}</code>.",
                                 parseMode: Telegram.Bot.Types.Enums.ParseMode.Html);

@@ -1,4 +1,3 @@
-using Telrarix.Laser.Titan.Util;
 using System.IO;
 using System.IO.Compression;
 

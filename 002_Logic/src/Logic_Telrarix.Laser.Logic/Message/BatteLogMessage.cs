@@ -1,7 +1,6 @@
 using Telrarix.Laser.Logic.Data.Helper;
 using Telrarix.Laser.Logic.Helper;
 using Telrarix.Laser.Logic.Message;
-using Telrarix.Laser.Titan.Math;
 
 public class BatteLogMessage : GameMessage
 {

@@ -4,7 +4,6 @@ using Telrarix.Laser.Logic.Home;
 using Telrarix.Laser.Logic.Home.Gatcha;
 using Telrarix.Laser.Logic.Data;
 using Telrarix.Laser.Logic.Data.Helper;
-using Telrarix.Laser.Logic.Home.Rewards;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -203,7 +203,7 @@ public static partial class TelegramBot
 
                 try
                 {
-                    await botClient.SendTextMessageAsync(
+                    await botClient.SendMessage(
                         chatId: request.UserId,
                         text: "✅ <b>Заявка на эликсиры одобрена</b>\n\n" + Escape(rewardResult),
                         parseMode: ParseMode.Html,
@@ -228,7 +228,7 @@ public static partial class TelegramBot
             RestoreAdminInputState(message.From?.Id ?? 0, state);
         }
 
-        IReplyMarkup markup = state switch
+        ReplyMarkup markup = state switch
         {
             "voucher" => BuildVoucherBuilderKeyboard(),
             "creator_elixir_grant" => TryGetAdminPendingCreator(message.From?.Id ?? 0, out CreatorProfile pendingCreator)
@@ -241,7 +241,7 @@ public static partial class TelegramBot
             _ => BuildAdminMenuKeyboard()
         };
 
-        await botClient.SendTextMessageAsync(
+        await botClient.SendMessage(
             chatId: message.Chat.Id,
             text: TrimTelegram(reply),
             parseMode: ParseMode.Html,

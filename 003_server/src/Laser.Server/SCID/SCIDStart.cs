@@ -132,7 +132,7 @@ public static class SCIDStart
             Log("login rejected: missing email/phone");
             return Fail("invalid_identity");
         }
-        var pin = SCIDSessions.Create(identity);
+        var pin = SCIDSessions.Create(identity, false);
         Log($"[DEV] PIN для {identity} created");
 SCIDEmailSender.SendCode(identity, pin);
 return Ok();
@@ -141,7 +141,7 @@ return Ok();
     private static IResult SCIDLoginValidate(Dictionary<string, string> body)
     {
         var identity = GetIdentity(body);
-        if (identity == null || !SCIDSessions.Validate(identity, Get(body, "pin"))) return Fail("invalid_pin");
+        if (identity == null || !SCIDSessions.Validate(identity, Get(body, "pin"), false)) return Fail("invalid_pin");
         var account = SCIDBase.LoadByIdentity(identity);
         return Ok(new { emailMarketingPermission = true, marketingConsents = (object)null });
     }
@@ -150,7 +150,7 @@ return Ok();
     {
         var identity = GetIdentity(body);
         if (identity == null) return Fail("invalid_pin");
-        var validated = SCIDSessions.IsValidated(identity) || SCIDSessions.Validate(identity, Get(body, "pin"));
+        var validated = SCIDSessions.IsValidated(identity, false) || SCIDSessions.Validate(identity, Get(body, "pin"), false);
         if (!validated) return Fail("invalid_pin");
         var account = SCIDBase.LoadByIdentity(identity);
         var created = account == null;

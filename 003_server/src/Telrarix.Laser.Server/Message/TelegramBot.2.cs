@@ -79,7 +79,7 @@ namespace Telrarix.Laser.Server.Message
                 case "admin:menu":
                     if (!IsAdmin(telegramId))
                     {
-                        await botClient.AnswerCallbackQueryAsync(callback.Id, "Нет доступа.", true, cancellationToken: cancellationToken);
+                        await botClient.AnswerCallbackQuery(callback.Id, "Нет доступа.", true, cancellationToken: cancellationToken);
                         return;
                     }
                     await EditMenuAsync(botClient, callback, BuildAdminMenuText(), BuildAdminMenuKeyboard(), cancellationToken);
@@ -87,7 +87,7 @@ namespace Telrarix.Laser.Server.Message
                 case "admin:creators:menu":
                     if (!IsAdmin(telegramId))
                     {
-                        await botClient.AnswerCallbackQueryAsync(callback.Id, "Нет доступа.", true, cancellationToken: cancellationToken);
+                        await botClient.AnswerCallbackQuery(callback.Id, "Нет доступа.", true, cancellationToken: cancellationToken);
                         return;
                     }
                     await EditMenuAsync(botClient, callback, BuildAdminCreatorsMenuText(), BuildAdminCreatorsMenuKeyboard(), cancellationToken);
@@ -176,7 +176,7 @@ namespace Telrarix.Laser.Server.Message
                         }
                         else
                         {
-                            await botClient.AnswerCallbackQueryAsync(callback.Id, "Некорректные данные оплаты.", true, cancellationToken: cancellationToken);
+                            await botClient.AnswerCallbackQuery(callback.Id, "Некорректные данные оплаты.", true, cancellationToken: cancellationToken);
                         }
                     }
                     else if (data.StartsWith("shop:check:", StringComparison.Ordinal))
@@ -293,7 +293,7 @@ namespace Telrarix.Laser.Server.Message
                                 List<string> voucherRewards = draft.Rewards.ToList();
                                 if (voucherRewards.Count == 0)
                                 {
-                                    await botClient.AnswerCallbackQueryAsync(callback.Id, "Добавь хотя бы одну награду.", true, cancellationToken: cancellationToken);
+                                    await botClient.AnswerCallbackQuery(callback.Id, "Добавь хотя бы одну награду.", true, cancellationToken: cancellationToken);
                                     return;
                                 }
                                 Telrarix.Laser.Server.Handler.AdminConsoleTools.CreateVoucher(voucherCode, voucherRewards);
@@ -304,7 +304,7 @@ namespace Telrarix.Laser.Server.Message
                                     cancellationToken);
                                 break;
                             default:
-                                await botClient.AnswerCallbackQueryAsync(callback.Id, "Неизвестное действие.", cancellationToken: cancellationToken);
+                                await botClient.AnswerCallbackQuery(callback.Id, "Неизвестное действие.", cancellationToken: cancellationToken);
                                 return;
                         }
                         break;
@@ -336,7 +336,7 @@ namespace Telrarix.Laser.Server.Message
                     break;
             }
 
-            await botClient.AnswerCallbackQueryAsync(callback.Id, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, cancellationToken: cancellationToken);
         }
 
         private static async Task ShowBindLinkAsync(ITelegramBotClient botClient, CallbackQuery callback, CancellationToken cancellationToken)
@@ -381,7 +381,7 @@ namespace Telrarix.Laser.Server.Message
             TelegramBindingRecord? binding = GetBindingByTelegramId(callback.From.Id);
             if (binding == null)
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Привязки нет.", true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Привязки нет.", true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -401,7 +401,7 @@ namespace Telrarix.Laser.Server.Message
         {
             if (!TryUnbindTelegram(callback.From.Id, out TelegramBindingRecord? removedBinding))
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Привязка уже отсутствует.", true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Привязка уже отсутствует.", true, cancellationToken: cancellationToken);
                 return;
             }
 

@@ -92,7 +92,7 @@ private static InlineKeyboardMarkup BuildCreatorConversationKeyboard(string mode
 
         private static string BuildAdminMenuText()
 {
-    var connections = Session.Sessions.Count;
+    var connections = Networking.Session.Sessions.Count;
     var totalAccounts = Accounts.GetTotalCount();
     var queue       = Matchmaking.GetTotalQueueCount();
     var battles     = Battles.Count;

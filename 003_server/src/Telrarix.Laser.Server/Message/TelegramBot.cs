@@ -10,8 +10,6 @@ using Telrarix.Laser.Logic.Message.Account.Auth;
 using Telrarix.Laser.Server.Database;
 using Telrarix.Laser.Server.Database.Models;
 using Telrarix.Laser.Server.Logic;
-using Telrarix.Laser.Server.Logic.Message.Alliance;
-using Telrarix.Laser.Server.Logic.Contest;
 using Telrarix.Laser.Server.Networking.Session;
 using Telrarix.Laser.Server.Settings;
 using Telrarix.Laser.Titan.DataStream;
@@ -23,10 +21,6 @@ using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
 using Account = Telrarix.Laser.Server.Database.Models.Account;
 using Alliance = Telrarix.Laser.Server.Logic.Alliance.Alliance;
-using AllianceLog = Telrarix.Laser.Server.Database.Models.AllianceLog;
-using Event = Telrarix.Laser.Server.Database.Models.Event;
-using Player = Telrarix.Laser.Server.Logic.Player.Player;
-using SCID = Telrarix.Laser.Server.Logic.Helper.SCID;
 using Task = System.Threading.Tasks.Task;
 
 namespace Telrarix.Laser.Server.Message
@@ -285,7 +279,7 @@ namespace Telrarix.Laser.Server.Message
             {
                 try
                 {
-                    await BotClient.SendTextMessageAsync(
+                    await BotClient.SendMessage(
                         telegramId,
                         TrimTelegram("✅ <b>Аккаунт привязан</b>\n\n👤 <b>Ник:</b> " + Escape(account.Avatar.Name) + "\n🏷 <b>Тег:</b> <code>" + Escape(tag) + "</code>\n\nТеперь можно входить в игру и получать услуги через Telegram."),
                         parseMode: ParseMode.Html,
@@ -395,7 +389,7 @@ namespace Telrarix.Laser.Server.Message
         {
             try
             {
-                var info = await BotClient.GetMeAsync();
+                var info = await BotClient.GetMe();
                 Logger.Success("Telegram bot connected as @" + info.Username);
             }
             catch (Exception ex)
@@ -457,17 +451,17 @@ namespace Telrarix.Laser.Server.Message
 
             if (text.StartsWith("/start", StringComparison.OrdinalIgnoreCase))
             {
-                await botClient.SendTextMessageAsync(
+                await botClient.SendMessage(
                     message.Chat.Id,
                     BuildMainMenuText(message.From),
                     parseMode: ParseMode.Html,
-                    disableWebPagePreview: true,
+                    linkPreviewOptions: LinkPreviewOptions.Disabled,
                     replyMarkup: BuildMainMenuKeyboard(userId),
                     cancellationToken: cancellationToken);
                 return;
             }
 
-            await botClient.SendTextMessageAsync(
+            await botClient.SendMessage(
                 message.Chat.Id,
                 "Нажми /start, чтобы открыть меню.",
                 parseMode: ParseMode.Html,

@@ -1,11 +1,8 @@
-using Telrarix.Laser.Logic.Reader;
 using Telrarix.Laser.Server.Database;
 using Telrarix.Laser.Server.Handler;
 using Telrarix.Laser.Server.Networking.Session;
 using Telrarix.Laser.Server.Settings;
 using Telrarix.Laser.Titan.DataStream;
-using Telrarix.Laser.Titan.Math;
-using Telrarix.Laser.Titan.Util;
 using Telegram.Bot;
 using Telegram.Bot.Exceptions;
 using Telegram.Bot.Polling;
@@ -22,19 +19,19 @@ public static partial class TelegramBot
         string[] parts = payload.Split(':', StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length != 2 || !long.TryParse(parts[0], out long requestId) || !int.TryParse(parts[1], out int amount) || amount <= 0)
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Некорректная сумма.", true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Некорректная сумма.", true, cancellationToken: cancellationToken);
             return;
         }
 
         if (!CreatorRewardRequests.TryGetValue(requestId, out CreatorRewardRequest? request))
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Заявка не найдена.", true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", true, cancellationToken: cancellationToken);
             return;
         }
 
         if (!TryApplyCreatorRewardInput(request, amount.ToString(), out string rewardResult))
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Не удалось начислить эликсиры.", true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Не удалось начислить эликсиры.", true, cancellationToken: cancellationToken);
             return;
         }
 
@@ -54,7 +51,7 @@ public static partial class TelegramBot
 
         try
         {
-            await botClient.SendTextMessageAsync(new ChatId(request.UserId), $"✅ <b>Заявка на эликсиры одобрена</b>\n\n{Escape(rewardResult)}", ParseMode.Html, replyMarkup: BuildCreatorMenuKeyboard(request.UserId), cancellationToken: cancellationToken);
+            await botClient.SendMessage(new ChatId(request.UserId), $"✅ <b>Заявка на эликсиры одобрена</b>\n\n{Escape(rewardResult)}", ParseMode.Html, replyMarkup: BuildCreatorMenuKeyboard(request.UserId), cancellationToken: cancellationToken);
         }
         catch
         {
@@ -78,14 +75,14 @@ public static partial class TelegramBot
     {
         if (!long.TryParse(requestIdRaw, out long requestId) || !CreatorUpgradeRequests.TryGetValue(requestId, out CreatorUpgradeRequest? request))
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Заявка не найдена.", true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", true, cancellationToken: cancellationToken);
             return;
         }
 
         CreatorProfile? creator = GetCreatorProfile(request.UserId);
         if (creator == null)
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Креатор не найден.", true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Креатор не найден.", true, cancellationToken: cancellationToken);
             return;
         }
 
@@ -102,7 +99,7 @@ public static partial class TelegramBot
 
         try
         {
-            await botClient.SendTextMessageAsync(new ChatId(request.UserId), "✅ <b>Заявка на повышение одобрена</b>\n\nТвой уровень повышен до <b>суперкреатора</b>.", ParseMode.Html, replyMarkup: BuildCreatorMenuKeyboard(request.UserId), cancellationToken: cancellationToken);
+            await botClient.SendMessage(new ChatId(request.UserId), "✅ <b>Заявка на повышение одобрена</b>\n\nТвой уровень повышен до <b>суперкреатора</b>.", ParseMode.Html, replyMarkup: BuildCreatorMenuKeyboard(request.UserId), cancellationToken: cancellationToken);
         }
         catch
         {
@@ -115,7 +112,7 @@ public static partial class TelegramBot
     {
         if (!long.TryParse(requestIdRaw, out long requestId) || !CreatorUpgradeRequests.TryGetValue(requestId, out CreatorUpgradeRequest? request))
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Заявка не найдена.", true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", true, cancellationToken: cancellationToken);
             return;
         }
 
@@ -127,7 +124,7 @@ public static partial class TelegramBot
 
         try
         {
-            await botClient.SendTextMessageAsync(new ChatId(request.UserId), "❌ Заявка на повышение уровня отклонена.", cancellationToken: cancellationToken);
+            await botClient.SendMessage(new ChatId(request.UserId), "❌ Заявка на повышение уровня отклонена.", cancellationToken: cancellationToken);
         }
         catch
         {
@@ -220,7 +217,7 @@ public static partial class TelegramBot
         {
             try
             {
-                await botClient.SendTextMessageAsync(
+                await botClient.SendMessage(
                     new ChatId(adminId),
                     BuildCreatorApplicationReviewText(application),
                     ParseMode.Html,
@@ -246,7 +243,7 @@ public static partial class TelegramBot
         {
             try
             {
-                await botClient.SendTextMessageAsync(new ChatId(adminId), BuildCreatorRewardRequestText(request) + "\n\n" + BuildCreatorRewardQueueHeader(request.RequestId), ParseMode.Html, replyMarkup: BuildAdminRewardReviewKeyboard(request), cancellationToken: cancellationToken);
+                await botClient.SendMessage(new ChatId(adminId), BuildCreatorRewardRequestText(request) + "\n\n" + BuildCreatorRewardQueueHeader(request.RequestId), ParseMode.Html, replyMarkup: BuildAdminRewardReviewKeyboard(request), cancellationToken: cancellationToken);
             }
             catch
             {
@@ -282,20 +279,20 @@ public static partial class TelegramBot
         CreatorProfile? creator = GetCreatorProfile(callback.From.Id);
         if (creator == null || !creator.IsActive)
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Раздел доступен только креаторам.", true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Раздел доступен только креаторам.", true, cancellationToken: cancellationToken);
             return;
         }
 
         CreatorShopReward? reward = GetCurrentCreatorShopRewards().FirstOrDefault(x => string.Equals(x.Id, itemId, StringComparison.OrdinalIgnoreCase));
         if (reward == null)
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Этой награды уже нет в текущей ротации.", true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Этой награды уже нет в текущей ротации.", true, cancellationToken: cancellationToken);
             return;
         }
 
         if (creator.Elixirs < reward.ElixirCost)
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Недостаточно эликсиров.", true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Недостаточно эликсиров.", true, cancellationToken: cancellationToken);
             return;
         }
 
@@ -321,19 +318,19 @@ public static partial class TelegramBot
         CreatorProfile? creator = GetCreatorProfile(callback.From.Id);
         if (creator == null || !creator.IsActive)
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Раздел доступен только креаторам.", true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Раздел доступен только креаторам.", true, cancellationToken: cancellationToken);
             return;
         }
 
         if (creator.Elixirs < CreatorVipMonthElixirCost)
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Недостаточно эликсиров для VIP.", true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Недостаточно эликсиров для VIP.", true, cancellationToken: cancellationToken);
             return;
         }
 
         if (!GrantCreatorVip(creator, 1))
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Не удалось выдать VIP. Проверь привязку аккаунта.", true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Не удалось выдать VIP. Проверь привязку аккаунта.", true, cancellationToken: cancellationToken);
             return;
         }
 
@@ -354,7 +351,7 @@ public static partial class TelegramBot
         CreatorProfile? creator = GetCreatorProfile(callback.From.Id);
         if (creator == null || !creator.IsActive)
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Ты уже не состоишь в программе.", true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Ты уже не состоишь в программе.", true, cancellationToken: cancellationToken);
             return;
         }
 
@@ -378,7 +375,7 @@ public static partial class TelegramBot
         CreatorProfile? creator = GetCreatorProfile(callback.From.Id);
         if (creator == null || !creator.IsActive)
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Ты уже не состоишь в программе.", true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Ты уже не состоишь в программе.", true, cancellationToken: cancellationToken);
             return;
         }
 

@@ -15,9 +15,6 @@ using System.Net.Http;
 using System.Text.Json;
 using Spectre.Console;
 using Telrarix.Laser.Logic.Avatar;
-using Telrarix.Laser.Logic.Battle;
-using Telrarix.Laser.Logic.Lobby;
-using Telrarix.Laser.Titan.Math;
 using Telegram.Bot;
 using Telegram.Bot.Polling;
 
@@ -94,7 +91,7 @@ namespace Telrarix.Laser.Server.Message
         {
             if (!long.TryParse(requestIdRaw, out var requestId) || !CreatorRewardRequests.TryGetValue(requestId, out var request))
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Заявка не найдена.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -151,7 +148,7 @@ namespace Telrarix.Laser.Server.Message
         {
             if (!long.TryParse(applicationIdRaw, out var applicationId) || !CreatorApplications.TryGetValue(applicationId, out var application))
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Заявка не найдена.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -185,7 +182,7 @@ namespace Telrarix.Laser.Server.Message
 
             try
             {
-                await botClient.SendTextMessageAsync(
+                await botClient.SendMessage(
                     chatId: application.UserId,
                     text: $"✅ <b>Заявка на креатора одобрена</b>\n\nТвой код: <code>{Escape(profile.CreatorCode)}</code>\nУровень: <b>{Escape(GetCreatorTierLabel(profile.Tier))}</b>",
                     parseMode: ParseMode.Html,
@@ -203,7 +200,7 @@ namespace Telrarix.Laser.Server.Message
         {
             if (!long.TryParse(applicationIdRaw, out var applicationId) || !CreatorApplications.TryGetValue(applicationId, out var application))
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Заявка не найдена.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -217,7 +214,7 @@ namespace Telrarix.Laser.Server.Message
 
             try
             {
-                await botClient.SendTextMessageAsync(
+                await botClient.SendMessage(
                     chatId: application.UserId,
                     text: "❌ Заявка на креатора отклонена.",
                     cancellationToken: cancellationToken);
@@ -233,7 +230,7 @@ namespace Telrarix.Laser.Server.Message
         {
             if (!long.TryParse(creatorUserIdRaw, out var creatorUserId) || GetCreatorProfile(creatorUserId) is not { } profile)
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Креатор не найден.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Креатор не найден.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -244,7 +241,7 @@ namespace Telrarix.Laser.Server.Message
         {
             if (!long.TryParse(creatorUserIdRaw, out var creatorUserId) || GetCreatorProfile(creatorUserId) is not { } profile)
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Креатор не найден.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Креатор не найден.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -259,7 +256,7 @@ namespace Telrarix.Laser.Server.Message
         {
             if (!long.TryParse(creatorUserIdRaw, out var creatorUserId) || GetCreatorProfile(creatorUserId) is not { } profile)
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Креатор не найден.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Креатор не найден.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -282,7 +279,7 @@ namespace Telrarix.Laser.Server.Message
         {
             if (!long.TryParse(creatorUserIdRaw, out var creatorUserId) || GetCreatorProfile(creatorUserId) is not { } profile)
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Креатор не найден.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Креатор не найден.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -293,7 +290,7 @@ namespace Telrarix.Laser.Server.Message
 
             try
             {
-                await botClient.SendTextMessageAsync(profile.UserId, "❌ Ты исключён из креаторской программы.", cancellationToken: cancellationToken);
+                await botClient.SendMessage(profile.UserId, "❌ Ты исключён из креаторской программы.", cancellationToken: cancellationToken);
             }
             catch
             {
@@ -306,7 +303,7 @@ namespace Telrarix.Laser.Server.Message
         {
             if (!long.TryParse(requestIdRaw, out var requestId) || !CreatorRewardRequests.TryGetValue(requestId, out var request))
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Заявка не найдена.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -329,7 +326,7 @@ namespace Telrarix.Laser.Server.Message
         {
             if (!long.TryParse(requestIdRaw, out var requestId) || !CreatorRewardRequests.TryGetValue(requestId, out var request))
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Заявка не найдена.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -349,7 +346,7 @@ namespace Telrarix.Laser.Server.Message
 
             try
             {
-                await botClient.SendTextMessageAsync(request.UserId, "❌ Заявка на эликсиры отклонена.", cancellationToken: cancellationToken);
+                await botClient.SendMessage(request.UserId, "❌ Заявка на эликсиры отклонена.", cancellationToken: cancellationToken);
             }
             catch
             {

@@ -1,13 +1,6 @@
 using System.Buffers;
 using Telrarix.Laser.Logic.Helper;
-using Telrarix.Laser.Logic.Message.Alliance;
-using Telrarix.Laser.Logic.Message.Battle;
-using Telrarix.Laser.Logic.Message.Security;
-using Telrarix.Laser.Logic.Stream;
-using Telrarix.Laser.Titan.Debug;
 using Telrarix.Laser.Titan.DataStream;
-using Telrarix.Laser.Titan.Math;
-using Telrarix.Laser.Titan.Util;
 using Telrarix.Laser.Logic.Data;
 using Telrarix.Laser.Logic.Data.Helper;
 

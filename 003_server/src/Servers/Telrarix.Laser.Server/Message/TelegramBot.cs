@@ -5,7 +5,6 @@ using Spectre.Console;
 using Telrarix.Laser.Server.Database;
 using Telrarix.Laser.Server.Networking.Session;
 using Telrarix.Laser.Server.Settings;
-using Telrarix.Laser.Titan.Math;
 using Telegram.Bot;
 using Telegram.Bot.Exceptions;
 using Telegram.Bot.Polling;
@@ -134,14 +133,14 @@ namespace Telrarix.Laser.Server.Message
             TelegramBindingRecord? binding = GetBindingByTelegramId(callback.From.Id);
             if (binding == null)
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Сначала привяжи аккаунт.", true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Сначала привяжи аккаунт.", true, cancellationToken: cancellationToken);
                 return;
             }
 
             ShopProduct? product = GetShopProduct(productId);
             if (product == null)
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Товар не найден.", true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Товар не найден.", true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -173,12 +172,12 @@ namespace Telrarix.Laser.Server.Message
         {
             try
             {
-                await botClient.EditMessageTextAsync(
+                await botClient.EditMessageText(
                     chatId: callback.Message!.Chat.Id,
                     messageId: callback.Message.MessageId,
                     text: TrimTelegram(text),
                     parseMode: ParseMode.Html,
-                    disableWebPagePreview: true,
+                    linkPreviewOptions: LinkPreviewOptions.Disabled,
                     replyMarkup: keyboard,
                     cancellationToken: cancellationToken);
             }

@@ -17,14 +17,14 @@ namespace Telrarix.Laser.Server.Message
             var binding = GetBindingByTelegramId(callback.From.Id);
             if (binding == null)
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Сначала привяжи аккаунт.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Сначала привяжи аккаунт.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
             var creator = GetCreatorProfile(callback.From.Id);
             if (creator != null && creator.IsActive)
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Ты уже в программе.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Ты уже в программе.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -49,7 +49,7 @@ namespace Telrarix.Laser.Server.Message
 
             if (!TryGetCreatorConversationState(callback.From.Id, out _))
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Заявка уже ожидает проверки.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Заявка уже ожидает проверки.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -72,7 +72,7 @@ namespace Telrarix.Laser.Server.Message
             var creator = GetCreatorProfile(callback.From.Id);
             if (creator == null || !creator.IsActive)
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Раздел доступен только креаторам.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Раздел доступен только креаторам.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -104,13 +104,13 @@ namespace Telrarix.Laser.Server.Message
             var creator = GetCreatorProfile(callback.From.Id);
             if (creator == null || !creator.IsActive)
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Раздел доступен только креаторам.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Раздел доступен только креаторам.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
             if (creator.Tier == CreatorTier.SuperCreator)
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "У тебя уже максимальный уровень.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "У тебя уже максимальный уровень.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -134,7 +134,7 @@ namespace Telrarix.Laser.Server.Message
 
             if (!TryGetCreatorConversationState(callback.From.Id, out _))
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Заявка уже ожидает проверки.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Заявка уже ожидает проверки.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 
@@ -211,7 +211,7 @@ namespace Telrarix.Laser.Server.Message
                     ClearCreatorConversationState(userId);
 
                     responseText = "✅ Заявка отправлена на проверку администрации.";
-                    await botClient.SendTextMessageAsync(
+                    await botClient.SendMessage(
                         chatId: message.Chat.Id,
                         text: TrimTelegram(responseText),
                         parseMode: ParseMode.Html,
@@ -248,7 +248,7 @@ namespace Telrarix.Laser.Server.Message
                     await NotifyAdminsAboutRewardRequestAsync(botClient, rewardDraft, cancellationToken);
                     ClearCreatorConversationState(userId);
                     responseText = "✅ Заявка на эликсиры отправлена. Ожидай решения администратора.";
-                    await botClient.SendTextMessageAsync(
+                    await botClient.SendMessage(
                         chatId: message.Chat.Id,
                         text: TrimTelegram(responseText),
                         parseMode: ParseMode.Html,
@@ -314,7 +314,7 @@ namespace Telrarix.Laser.Server.Message
                     await NotifyAdminsAboutCreatorUpgradeRequestAsync(botClient, upgradeDraft, cancellationToken);
                     ClearCreatorConversationState(userId);
                     responseText = "✅ Заявка на повышение уровня отправлена. Ожидай решения администратора.";
-                    await botClient.SendTextMessageAsync(
+                    await botClient.SendMessage(
                         chatId: message.Chat.Id,
                         text: TrimTelegram(responseText),
                         parseMode: ParseMode.Html,
@@ -326,7 +326,7 @@ namespace Telrarix.Laser.Server.Message
                     return;
             }
 
-            await botClient.SendTextMessageAsync(
+            await botClient.SendMessage(
                 chatId: message.Chat.Id,
                 text: TrimTelegram(responseText),
                 parseMode: ParseMode.Html,

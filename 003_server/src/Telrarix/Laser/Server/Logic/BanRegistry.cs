@@ -6,9 +6,7 @@ using Telrarix.Laser.Server.Networking;
 using Telrarix.Laser.Titan.DataStream;
 using Telrarix.Laser.Server.Logic.Game;
 using Telrarix.Laser.Server.Message;
-using Telrarix.Laser.Server.Message.Game;
 using Telrarix.Laser.Server.Settings;
-using Telrarix.Laser.Server.Utils;
 using System.Linq;
 
 namespace Telrarix.Laser.Server.Logic

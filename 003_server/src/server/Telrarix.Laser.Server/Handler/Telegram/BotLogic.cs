@@ -1,4 +1,3 @@
-using Telrarix.Laser.Titan.Math;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -10,12 +9,10 @@ using Telrarix.Laser.Server.Handler;
 using Telrarix.Laser.Server.Networking;
 using Telrarix.Laser.Server.Networking.Session;
 using Telrarix.Laser.Server.Settings;
-using Telrarix.Laser.Server.Utils;
 using Telegram.Bot;
 using Telegram.Bot.Polling;
 using Telegram.Bot.Types;
 using Telegram.Bot.Types.Enums;
-using Telegram.Bot.Types.InputFiles;
 using Telegram.Bot.Types.ReplyMarkups;
 
 namespace Telrarix.Laser.Server.Message;
@@ -54,7 +51,7 @@ public static partial class TelegramBot
         {
             try
             {
-                await botClient.SendTextMessageAsync(
+                await botClient.SendMessage(
                     chatId: adminId,
                     text: BuildCreatorUpgradeRequestText(request),
                     parseMode: ParseMode.Html,
@@ -247,9 +244,9 @@ public static partial class TelegramBot
             BuildAdminMenuKeyboard(), cancellationToken);
 
         await using FileStream stream = File.OpenRead(exportPath);
-        await botClient.SendDocumentAsync(
+        await botClient.SendDocument(
             chatId: callback.Message!.Chat.Id,
-            document: new InputOnlineFile(stream, Path.GetFileName(exportPath)),
+            document: InputFile.FromStream(stream, Path.GetFileName(exportPath)),
             caption: "📁 Аудит-лог",
             cancellationToken: cancellationToken);
     }
@@ -258,21 +255,21 @@ public static partial class TelegramBot
     {
         if (!IsPaymentConfigured())
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Оплата сейчас недоступна.", showAlert: true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Оплата сейчас недоступна.", showAlert: true, cancellationToken: cancellationToken);
             return;
         }
 
         TelegramBindingRecord? binding = GetBindingByTelegramId(callback.From.Id);
         if (binding == null)
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Сначала привяжи аккаунт.", showAlert: true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Сначала привяжи аккаунт.", showAlert: true, cancellationToken: cancellationToken);
             return;
         }
 
         ShopProduct? product = GetShopProduct(productId);
         if (product == null)
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Товар не найден.", showAlert: true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Товар не найден.", showAlert: true, cancellationToken: cancellationToken);
             return;
         }
 
@@ -318,14 +315,14 @@ public static partial class TelegramBot
         catch (Exception exception)
         {
             Logger.Exception("Failed to create Platega payment", exception);
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Не удалось создать платёж.", showAlert: true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Не удалось создать платёж.", showAlert: true, cancellationToken: cancellationToken);
             return;
         }
 
         if (!response.IsSuccessStatusCode)
         {
             Logger.Warning($"Platega create payment failed: {(int)response.StatusCode} {responseBody}");
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Platega вернула ошибку при создании платежа.", showAlert: true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Platega вернула ошибку при создании платежа.", showAlert: true, cancellationToken: cancellationToken);
             return;
         }
 
@@ -337,7 +334,7 @@ public static partial class TelegramBot
         catch (Exception exception)
         {
             Logger.Exception("Failed to parse Platega create payment response", exception);
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Некорректный ответ от Platega.", showAlert: true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Некорректный ответ от Platega.", showAlert: true, cancellationToken: cancellationToken);
             return;
         }
 
@@ -400,11 +397,11 @@ public static partial class TelegramBot
 
         if (paymentState == null)
         {
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Платёж не найден.", showAlert: true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Платёж не найден.", showAlert: true, cancellationToken: cancellationToken);
             return;
         }
 
-        await botClient.AnswerCallbackQueryAsync(callback.Id, "Проверяем платёж...", cancellationToken: cancellationToken);
+        await botClient.AnswerCallbackQuery(callback.Id, "Проверяем платёж...", cancellationToken: cancellationToken);
 
         using var request = new HttpRequestMessage(HttpMethod.Get, GetPlategaBaseUrl() + "transaction/" + paymentState.TransactionId);
         request.Headers.Add("X-MerchantId", Configuration.Instance.PlategaMerchantId);
@@ -421,14 +418,14 @@ public static partial class TelegramBot
         catch (Exception exception)
         {
             Logger.Exception("Failed to check Platega payment", exception);
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Ошибка проверки платежа.", showAlert: true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Ошибка проверки платежа.", showAlert: true, cancellationToken: cancellationToken);
             return;
         }
 
         if (!response.IsSuccessStatusCode)
         {
             Logger.Warning($"Platega check payment failed: {(int)response.StatusCode} {responseBody}");
-            await botClient.AnswerCallbackQueryAsync(callback.Id, "Platega не дала статус платежа.", showAlert: true, cancellationToken: cancellationToken);
+            await botClient.AnswerCallbackQuery(callback.Id, "Platega не дала статус платежа.", showAlert: true, cancellationToken: cancellationToken);
             return;
         }
 
@@ -442,7 +439,7 @@ public static partial class TelegramBot
         {
             if (!DeliverProduct(paymentState))
             {
-                await botClient.AnswerCallbackQueryAsync(callback.Id, "Платёж подтверждён, но зачисление не удалось.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.AnswerCallbackQuery(callback.Id, "Платёж подтверждён, но зачисление не удалось.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
 

@@ -1,0 +1,6 @@
+namespace Telrarix.Laser.Logic.Command
+{
+    public abstract class LogicCommand
+    {
+    }
+}
