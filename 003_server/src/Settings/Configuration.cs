@@ -16,6 +16,7 @@ namespace Telrarix.Laser.Server.Settings
         [JsonProperty("smtp_email")] public string SmtpEmail;
         [JsonProperty("smtp_password")] public string SmtpPassword;
         [JsonProperty("telegram_bot_token")] public string TelegramBotToken;
+        [JsonProperty("telegram_api_url")] public string TelegramApiUrl;
         [JsonProperty("telegram_web_base_url")] public string TelegramWebBaseUrl;
         [JsonProperty("app_scheme")] public string AppScheme;
         [JsonProperty("app_package")] public string AppPackage;

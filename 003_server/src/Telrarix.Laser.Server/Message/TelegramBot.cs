@@ -50,7 +50,7 @@ namespace Telrarix.Laser.Server.Message
             }
 
             BotCancellation = new CancellationTokenSource();
-            BotClient = new TelegramBotClient(Configuration.Instance.TelegramBotToken);
+            BotClient = new TelegramBotClient(new TelegramBotClientOptions(Configuration.Instance.TelegramBotToken, string.IsNullOrWhiteSpace(Configuration.Instance.TelegramApiUrl) ? null : Configuration.Instance.TelegramApiUrl));
             var receiverOptions = new ReceiverOptions
             {
                 AllowedUpdates = Array.Empty<UpdateType>()
