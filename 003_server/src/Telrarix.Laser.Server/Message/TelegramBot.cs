@@ -79,14 +79,14 @@ namespace Telrarix.Laser.Server.Message
             lock (SyncRoot)
             {
                 var links = LoadPendingLinks();
+                var record = links.FirstOrDefault(link =>
+                    string.Equals(link.Token, token, StringComparison.OrdinalIgnoreCase) &&
+                    !link.Consumed);
                 if (CleanupPendingLinks(links))
                 {
                     SavePendingLinks(links);
                 }
 
-                var record = links.FirstOrDefault(link =>
-                    string.Equals(link.Token, token, StringComparison.OrdinalIgnoreCase) &&
-                    !link.Consumed);
                 if (record == null)
                 {
                     return false;
