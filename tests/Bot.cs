@@ -18,7 +18,9 @@ public static class Bot
         var config = TestServer.Config;
         config.TelegramApiUrl = "http://127.0.0.1:18081";
         config.TelegramWebBaseUrl = "http://127.0.0.1:15000";
-        Stubs.Stand.Start(18081, config.TelegramBotToken);
+        config.PlategaBaseUrl = "http://127.0.0.1:18082";
+        Stubs.Stand.Start("Telegram Bot API", 18081, new Stubs.TelegramBotApi(config.TelegramBotToken).Map);
+        Stubs.Stand.Start("Platega", 18082, new Stubs.Platega(config.PlategaMerchantId, config.PlategaSecret).Map);
         TelegramWebServer.Start();
         TelegramBot.Start();
         return new HttpClient { BaseAddress = new Uri(config.TelegramApiUrl) };

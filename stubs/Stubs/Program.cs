@@ -1,8 +1,13 @@
-// Starts the stand-ins of stubs/ on loopback: the Telegram Bot API stand-in (default port 8081).
-// Arguments: --telegram-port N --telegram-token TOKEN (the token must match telegram_bot_token in 003_server/config.json).
+// Starts the stand-ins of stubs/ on loopback: the Telegram Bot API (port 8081) and Platega (port 8082).
+// Arguments: --telegram-port N --telegram-token TOKEN --platega-port N --platega-merchant ID --platega-secret SECRET;
+// the defaults match 003_server/config.json.
 using Stubs;
 
 var options = args.Select((value, index) => (value, index)).Where(x => x.value.StartsWith("--"))
     .ToDictionary(x => x.value[2..], x => args.ElementAtOrDefault(x.index + 1));
-Stand.Start(int.Parse(options.GetValueOrDefault("telegram-port") ?? "8081"),
-    options.GetValueOrDefault("telegram-token") ?? "123456:local-test-token").WaitForShutdown();
+string Option(string name, string fallback) => options.GetValueOrDefault(name) ?? fallback;
+
+Stand.Start("Telegram Bot API", int.Parse(Option("telegram-port", "8081")),
+    new TelegramBotApi(Option("telegram-token", "123456:local-test-token")).Map);
+Stand.Start("Platega", int.Parse(Option("platega-port", "8082")),
+    new Platega(Option("platega-merchant", "local-merchant"), Option("platega-secret", "local-secret")).Map).WaitForShutdown();

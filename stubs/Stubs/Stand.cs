@@ -1,4 +1,4 @@
-// Hosts the stand-ins of stubs/ in one loopback web server each.
+// Hosts each stand-in of stubs/ in a web server of its own on loopback.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -7,15 +7,15 @@ namespace Stubs;
 
 public static class Stand
 {
-    public static WebApplication Start(int telegramPort, string telegramToken)
+    public static WebApplication Start(string name, int port, Action<WebApplication> map)
     {
         WebApplicationBuilder builder = WebApplication.CreateBuilder();
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
-        builder.WebHost.UseUrls($"http://127.0.0.1:{telegramPort}");
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
         WebApplication app = builder.Build();
-        new TelegramBotApi(telegramToken).Map(app);
+        map(app);
         app.Start();
-        Console.WriteLine($"Telegram Bot API stand-in on http://127.0.0.1:{telegramPort}");
+        Console.WriteLine($"{name} stand-in on http://127.0.0.1:{port}");
         return app;
     }
 }
