@@ -15,6 +15,8 @@ namespace Telrarix.Laser.Server.Settings
         [JsonProperty("admin_telegram_ids")] public long[] AdminTelegramIds = Array.Empty<long>();
         [JsonProperty("smtp_email")] public string SmtpEmail;
         [JsonProperty("smtp_password")] public string SmtpPassword;
+        [JsonProperty("smtp_host")] public string SmtpHost;
+        [JsonProperty("smtp_port")] public int SmtpPort;
         [JsonProperty("telegram_bot_token")] public string TelegramBotToken;
         [JsonProperty("telegram_api_url")] public string TelegramApiUrl;
         [JsonProperty("telegram_web_base_url")] public string TelegramWebBaseUrl;

@@ -132,6 +132,7 @@ public static class SCIDStart
             Log("login rejected: missing email/phone");
             return Fail("invalid_identity");
         }
+        if (!SCIDRateLimiter.AllowCodeRequest(request, identity)) return Fail("rate_limited");
         var pin = SCIDSessions.Create(identity, false);
         Log($"[DEV] PIN для {identity} created");
 SCIDEmailSender.SendCode(identity, pin);
@@ -174,6 +175,7 @@ return Ok();
         var identity = GetIdentity(body);
         if (identity == null) return Fail("invalid_identity");
         if (SCIDBase.LoadByIdentity(identity) != null) return await SCIDLogin(request, body);
+        if (!SCIDRateLimiter.AllowCodeRequest(request, identity)) return Fail("rate_limited");
         var pin = SCIDSessions.Create(identity, true);
         Log($"[DEV] PIN для {identity} created");
 SCIDEmailSender.SendCode(identity, pin);

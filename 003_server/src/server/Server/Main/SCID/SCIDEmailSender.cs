@@ -16,8 +16,8 @@ namespace Telrarix.Laser.Server.SCID
             {
                 try
                 {
-                    string host = "smtp-mail.outlook.com";
-                    int port = 587;
+                    string host = !string.IsNullOrEmpty(Settings.Configuration.Instance?.SmtpHost) ? Settings.Configuration.Instance.SmtpHost : "smtp-mail.outlook.com";
+                    int port = Settings.Configuration.Instance?.SmtpPort > 0 ? Settings.Configuration.Instance.SmtpPort : 587;
                     string fromAddress = !string.IsNullOrEmpty(Settings.Configuration.Instance?.SmtpEmail) ? Settings.Configuration.Instance.SmtpEmail : "id-sender@mail.example";
                     string appPassword = !string.IsNullOrEmpty(Settings.Configuration.Instance?.SmtpPassword) ? Settings.Configuration.Instance.SmtpPassword : "SMTP_APP_PASSWORD";
                     string displayName = "RenteDor Telrarix ID";
