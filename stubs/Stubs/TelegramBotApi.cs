@@ -40,7 +40,9 @@ public class TelegramBotApi
                 "sendMessage" => Ok(AddBotMessage(args)),
                 "sendDocument" => Ok(AddBotMessage(args)),
                 "editMessageText" => EditMessage(args),
-                "answerCallbackQuery" => Ok(AnswerCallback(args)),
+                "answerCallbackQuery" => AnswerCallback(args)
+                    ? Ok(true)
+                    : Results.Json(new { ok = false, error_code = 400, description = "Bad Request: query is too old and response timeout expired or query ID is invalid" }, statusCode: 400),
                 _ => Results.Json(new { ok = false, error_code = 404, description = "Not Found: method not found" }, statusCode: 404)
             };
         });
@@ -165,7 +167,8 @@ public class TelegramBotApi
         string id = args["callback_query_id"]!.GetValue<string>();
         lock (_sync)
         {
-            if (!_callbackChats.TryGetValue(id, out long chat)) return false;
+            // A callback query is answered once; Telegram refuses a second answer.
+            if (!_callbackChats.Remove(id, out long chat)) return false;
             if (!_answers.TryGetValue(chat, out var answers)) _answers[chat] = answers = new();
             answers.Add(new JsonObject { ["callback_query_id"] = id, ["text"] = args["text"]?.DeepClone(), ["show_alert"] = args["show_alert"]?.DeepClone() ?? false });
             SignalLocked();
