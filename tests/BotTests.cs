@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Telrarix.Laser.Logic.Util;
-using Telrarix.Laser.Server.Database;
 using Telrarix.Laser.Server.Database.Models;
 using Telrarix.Laser.Server.Message;
 
@@ -8,11 +7,6 @@ namespace Tests;
 
 public class BotTests
 {
-    private static string Tag(Account account) => "#" + LogicLongCodeGenerator.ToCode(account.AccountId);
-
-    private static Account Stored(long id) =>
-        JsonConvert.DeserializeObject<Account>(DatabaseManager.ReadData("SELECT `Data` FROM accounts WHERE `Id` = @id", id).Single());
-
     [Fact]
     public void StartOpensTheMainMenuAndOtherTextPointsToStart()
     {
@@ -39,7 +33,7 @@ public class BotTests
         Bot.Press(user, "account:menu");
         var info = Bot.Press(user, "binding:info");
         Assert.Contains("Linked", Bot.Text(info));
-        Assert.Contains(Tag(account), Bot.Text(info));
+        Assert.Contains(TestServer.Tag(account), Bot.Text(info));
     }
 
     [Fact]
@@ -70,7 +64,7 @@ public class BotTests
         Assert.Contains("Отвязка аккаунта", Bot.Text(Bot.Press(user, "bind:unlink:confirm")));
         var done = Bot.Press(user, "bind:unlink:apply");
         Assert.Contains("Аккаунт отвязан", Bot.Text(done));
-        Assert.Contains(Tag(account), Bot.Text(done));
+        Assert.Contains(TestServer.Tag(account), Bot.Text(done));
         Assert.DoesNotContain("bind:unlink:confirm", Bot.Buttons(done));
     }
 
@@ -130,7 +124,7 @@ public class BotTests
         Bot.Send(Bot.Admin, "/start");
         Bot.Press(Bot.Admin, "admin:menu");
         Bot.Press(Bot.Admin, "admin:search:prompt");
-        string found = Bot.Text(Bot.Send(Bot.Admin, Tag(account)));
+        string found = Bot.Text(Bot.Send(Bot.Admin, TestServer.Tag(account)));
         Assert.Contains("Игрок найден", found);
         Assert.Contains("Searched", found);
         Assert.Contains("321", found);
@@ -146,10 +140,10 @@ public class BotTests
         Bot.Send(Bot.Admin, "/start");
         Bot.Press(Bot.Admin, "admin:menu");
         Bot.Press(Bot.Admin, "admin:give:prompt");
-        Assert.Contains("Формат", Bot.Text(Bot.Send(Bot.Admin, Tag(account) + " gems")));
-        Assert.Contains("Неизвестная валюта", Bot.Text(Bot.Send(Bot.Admin, Tag(account) + " tokens 5")));
-        Assert.Contains("Выдано <b>150 gems</b>", Bot.Text(Bot.Send(Bot.Admin, Tag(account) + " gems 150")));
-        Assert.Equal(150, Stored(account.AccountId).Avatar.Diamonds);
+        Assert.Contains("Формат", Bot.Text(Bot.Send(Bot.Admin, TestServer.Tag(account) + " gems")));
+        Assert.Contains("Неизвестная валюта", Bot.Text(Bot.Send(Bot.Admin, TestServer.Tag(account) + " tokens 5")));
+        Assert.Contains("Выдано <b>150 gems</b>", Bot.Text(Bot.Send(Bot.Admin, TestServer.Tag(account) + " gems 150")));
+        Assert.Equal(150, TestServer.Stored(account.AccountId).Avatar.Diamonds);
     }
 
     [Fact]
@@ -159,12 +153,12 @@ public class BotTests
         Bot.Send(Bot.Admin, "/start");
         Bot.Press(Bot.Admin, "admin:menu");
         Bot.Press(Bot.Admin, "admin:ban:prompt");
-        Assert.Contains("заблокирован", Bot.Text(Bot.Send(Bot.Admin, Tag(account))));
-        Assert.True(Stored(account.AccountId).Avatar.Banned);
+        Assert.Contains("заблокирован", Bot.Text(Bot.Send(Bot.Admin, TestServer.Tag(account))));
+        Assert.True(TestServer.Stored(account.AccountId).Avatar.Banned);
 
         Bot.Press(Bot.Admin, "admin:unban:prompt");
-        Assert.Contains("разблокирован", Bot.Text(Bot.Send(Bot.Admin, Tag(account))));
-        Assert.False(Stored(account.AccountId).Avatar.Banned);
+        Assert.Contains("разблокирован", Bot.Text(Bot.Send(Bot.Admin, TestServer.Tag(account))));
+        Assert.False(TestServer.Stored(account.AccountId).Avatar.Banned);
     }
 
     [Fact]

@@ -1,16 +1,12 @@
 using System.Text.Json.Nodes;
 using Newtonsoft.Json;
 using Telrarix.Laser.Logic.Util;
-using Telrarix.Laser.Server.Database;
 using Telrarix.Laser.Server.Database.Models;
 
 namespace Tests;
 
 public class CreatorTests
 {
-    private static Account Stored(long id) =>
-        JsonConvert.DeserializeObject<Account>(DatabaseManager.ReadData("SELECT `Data` FROM accounts WHERE `Id` = @id", id).Single());
-
     private static string NewCode() => "C" + Guid.NewGuid().ToString("N")[..7].ToUpperInvariant();
 
     private static string CreatorsFile() => File.ReadAllText(LogicHelperConfig.creatorPath);
@@ -68,7 +64,7 @@ public class CreatorTests
 
         Bot.Press(Bot.Admin, AdminButton(code, "admin:creator:approve:"));
         Bot.WaitForMessage(user, "Заявка на креатора одобрена");
-        Assert.Equal(1, Stored(account.AccountId).Avatar.CreatorLevel);
+        Assert.Equal(1, TestServer.Stored(account.AccountId).Avatar.CreatorLevel);
         Assert.Contains($"\"Code\": \"{code}\"", CreatorsFile());
 
         long other = Bot.NewUser();
@@ -143,7 +139,7 @@ public class CreatorTests
         Assert.Contains("Подписчики:</b> 12000", Bot.Text(Bot.Chat(Bot.Admin)));
         Bot.Press(Bot.Admin, AdminButton("second try", "admin:upgrade:approve:"));
         Bot.WaitForMessage(user, "Твой уровень повышен до <b>суперкреатора</b>");
-        Assert.Equal(2, Stored(account.AccountId).Avatar.CreatorLevel);
+        Assert.Equal(2, TestServer.Stored(account.AccountId).Avatar.CreatorLevel);
         Assert.Contains($"\"Code\": \"{code}\",\n    \"Gems\": 50", CreatorsFile().ReplaceLineEndings("\n"));
     }
 
@@ -166,14 +162,14 @@ public class CreatorTests
         Assert.Contains(JsonConvert.DeserializeObject<List<VoucherManager.VoucherDefinition>>(File.ReadAllText(LogicHelperConfig.vouchersPath)), v => v.Voucher == voucher);
 
         Assert.Contains("VIP активирован", Bot.Text(Bot.Press(user, "creator:vip:buy")));
-        Account stored = Stored(account.AccountId);
+        Account stored = TestServer.Stored(account.AccountId);
         Assert.True(stored.Avatar.IsPremium);
         Assert.True(stored.Home.PremiumEndTime > DateTime.UtcNow.AddDays(27));
 
         Bot.Press(user, "creator:menu");
         Bot.Press(user, "creator:leave:confirm");
         Assert.Contains("Ты вышел из программы креаторов", Bot.Text(Bot.Press(user, "creator:leave")));
-        Assert.Equal(0, Stored(account.AccountId).Avatar.CreatorLevel);
+        Assert.Equal(0, TestServer.Stored(account.AccountId).Avatar.CreatorLevel);
         Assert.DoesNotContain(code, CreatorsFile());
     }
 
@@ -188,9 +184,9 @@ public class CreatorTests
 
         string view = ManageFromAdmin(user, "admin:creator:level:super:");
         Assert.Contains("суперкреатор", view);
-        Assert.Equal(2, Stored(account.AccountId).Avatar.CreatorLevel);
+        Assert.Equal(2, TestServer.Stored(account.AccountId).Avatar.CreatorLevel);
         Assert.Contains("обычный", Bot.Text(Bot.Press(Bot.Admin, $"admin:creator:level:ordinary:{user}")));
-        Assert.Equal(1, Stored(account.AccountId).Avatar.CreatorLevel);
+        Assert.Equal(1, TestServer.Stored(account.AccountId).Avatar.CreatorLevel);
 
         Bot.Press(Bot.Admin, $"admin:creator:elixir:{user}");
         Assert.Contains("Введи целое число", Say(Bot.Admin, "many"));
@@ -198,7 +194,7 @@ public class CreatorTests
 
         ManageFromAdmin(user, "admin:creator:kick:");
         Bot.WaitForMessage(user, "Ты исключён из креаторской программы");
-        Assert.Equal(0, Stored(account.AccountId).Avatar.CreatorLevel);
+        Assert.Equal(0, TestServer.Stored(account.AccountId).Avatar.CreatorLevel);
         Assert.DoesNotContain(code, CreatorsFile());
     }
 

@@ -10,11 +10,6 @@ namespace Tests;
 
 public class ServerTests
 {
-    private static string Tag(Account account) => "#" + LogicLongCodeGenerator.ToCode(account.AccountId);
-
-    private static Account Stored(long id) =>
-        JsonConvert.DeserializeObject<Account>(DatabaseManager.ReadData("SELECT `Data` FROM accounts WHERE `Id` = @id", id).Single());
-
     private static string TodayLog(string prefix) =>
         File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "logs", $"{prefix}_{DateTime.UtcNow:yyyy-MM-dd}.log"));
 
@@ -23,12 +18,12 @@ public class ServerTests
     {
         Account account = TestServer.NewAccount("Banned");
 
-        CmdHandler.Execute($"/ban {Tag(account)} 1 1 99");
-        Assert.True(Stored(account.AccountId).Avatar.Banned);
+        CmdHandler.Execute($"/ban {TestServer.Tag(account)} 1 1 99");
+        Assert.True(TestServer.Stored(account.AccountId).Avatar.Banned);
         Assert.Matches($@"\| BAN +\| #{account.AccountId} ", TodayLog("audit"));
 
-        CmdHandler.Execute($"/unban {Tag(account)}");
-        Assert.False(Stored(account.AccountId).Avatar.Banned);
+        CmdHandler.Execute($"/unban {TestServer.Tag(account)}");
+        Assert.False(TestServer.Stored(account.AccountId).Avatar.Banned);
         Assert.Matches($@"\| UNBAN +\| #{account.AccountId} ", TodayLog("audit"));
     }
 
@@ -50,12 +45,12 @@ public class ServerTests
     public void AccountsAreResolvedByTagOrIdOnly()
     {
         Account account = TestServer.NewAccount("Resolve");
-        Assert.True(AdminConsoleTools.TryResolveAccount(Tag(account), out Account byTag, out long id, out _));
+        Assert.True(AdminConsoleTools.TryResolveAccount(TestServer.Tag(account), out Account byTag, out long id, out _));
         Assert.Same(account, byTag);
         Assert.Equal(account.AccountId, id);
 
         Assert.True(AdminConsoleTools.TryResolveAccount(account.AccountId.ToString(), out _, out _, out string tag));
-        Assert.Equal(Tag(account), tag);
+        Assert.Equal(TestServer.Tag(account), tag);
 
         Assert.False(AdminConsoleTools.TryResolveAccount("9" + int.MaxValue, out _, out _, out _));
         Assert.False(AdminConsoleTools.TryResolveAccount("player", out _, out _, out _));
@@ -69,7 +64,7 @@ public class ServerTests
         AdminConsoleTools.GrantCurrency(account, "GOLD", 20, "test");
         AdminConsoleTools.GrantCurrency(account, "starpoints", 30, "test");
 
-        Account stored = Stored(account.AccountId);
+        Account stored = TestServer.Stored(account.AccountId);
         Assert.Equal((10, 20, 30), (stored.Avatar.Diamonds, stored.Avatar.Gold, stored.Avatar.StarPoints));
         Assert.Throws<InvalidOperationException>(() => AdminConsoleTools.GrantCurrency(account, "tokens", 5, "test"));
     }
@@ -157,7 +152,7 @@ public class ServerTests
         int before = Accounts.GetTotalCount();
         Account account = TestServer.NewAccount("Stored", 77);
         Assert.Equal(before + 1, Accounts.GetTotalCount());
-        Assert.Equal(77, Stored(account.AccountId).Avatar.Trophies);
+        Assert.Equal(77, TestServer.Stored(account.AccountId).Avatar.Trophies);
         Assert.Same(account, Accounts.Load(account.AccountId));
         Assert.Null(Accounts.Load(-5));
 

@@ -1,7 +1,5 @@
 using System.Net;
 using System.Text;
-using Newtonsoft.Json;
-using Telrarix.Laser.Server.Database;
 using Telrarix.Laser.Server.Database.Models;
 
 namespace Tests;
@@ -10,8 +8,6 @@ public class ShopTests
 {
     private static readonly HttpClient Web = new() { BaseAddress = new Uri("http://127.0.0.1:15000") };
 
-    private static Account Stored(long id) =>
-        JsonConvert.DeserializeObject<Account>(DatabaseManager.ReadData("SELECT `Data` FROM accounts WHERE `Id` = @id", id).Single());
 
     private static string Buy(long user, string product)
     {
@@ -54,7 +50,7 @@ public class ShopTests
         var check = Bot.Press(user, "shop:check:" + paymentId);
         Assert.Contains("Платёж ещё не завершён", Bot.Text(check));
         Assert.Contains("ожидает оплаты", Bot.Text(check));
-        Assert.Equal(0, Stored(account.AccountId).Avatar.Diamonds);
+        Assert.Equal(0, TestServer.Stored(account.AccountId).Avatar.Diamonds);
 
         Bot.Press(user, "shop:menu");
         string payments = Bot.Text(Bot.Press(user, "shop:payments"));
@@ -90,11 +86,11 @@ public class ShopTests
         string vip = Buy(user, "vip_1m");
 
         Assert.Equal(HttpStatusCode.OK, Callback($"{{\"id\":\"t1\",\"status\":\"CONFIRMED\",\"payload\":\"{gems}\"}}"));
-        Assert.Equal(80, Stored(account.AccountId).Avatar.Diamonds);
+        Assert.Equal(80, TestServer.Stored(account.AccountId).Avatar.Diamonds);
         Bot.WaitForMessage(user, "Платёж подтверждён");
 
         Assert.Equal(HttpStatusCode.OK, Callback($"{{\"id\":\"t2\",\"status\":\"CONFIRMED\",\"payload\":\"{vip}\"}}"));
-        Account stored = Stored(account.AccountId);
+        Account stored = TestServer.Stored(account.AccountId);
         Assert.Equal(250, stored.Avatar.Diamonds);
         Assert.True(stored.Avatar.IsPremium);
         Assert.Equal(1, stored.Avatar.PremiumLevel);

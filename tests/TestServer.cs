@@ -1,4 +1,6 @@
+using Newtonsoft.Json;
 using Spectre.Console;
+using Telrarix.Laser.Logic.Util;
 using Telrarix.Laser.Logic.Data;
 using Telrarix.Laser.Server.Database;
 using Telrarix.Laser.Server.Database.Models;
@@ -35,6 +37,12 @@ public static class TestServer
         Accounts.Save(account);
         return account;
     }
+
+    /// <summary>The account as the database holds it.</summary>
+    public static Account Stored(long id) =>
+        JsonConvert.DeserializeObject<Account>(DatabaseManager.ReadData("SELECT `Data` FROM accounts WHERE `Id` = @id", id).Single());
+
+    public static string Tag(Account account) => "#" + LogicLongCodeGenerator.ToCode(account.AccountId);
 
     /// <summary>Runs an action and returns what the server wrote to its console.</summary>
     public static string Console(Action action)

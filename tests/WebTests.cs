@@ -1,7 +1,5 @@
 using System.Net;
-using Newtonsoft.Json;
 using Telrarix.Laser.Logic.Home;
-using Telrarix.Laser.Server.Database;
 using Telrarix.Laser.Server.Database.Models;
 using Telrarix.Laser.Server.Message;
 
@@ -20,8 +18,6 @@ public class WebTests
 
     private static string Token(string link) => link[(link.LastIndexOf('/') + 1)..];
 
-    private static Account Stored(long id) =>
-        JsonConvert.DeserializeObject<Account>(DatabaseManager.ReadData("SELECT `Data` FROM accounts WHERE `Id` = @id", id).Single());
 
     [Fact]
     public void StaticPagesAndTheNotFoundPageAnswer()
@@ -88,7 +84,7 @@ public class WebTests
         Assert.True(TelegramBot.TryCreateLoginLinkForTelegram(user, TimeSpan.FromMinutes(15), out string login, out _));
 
         Assert.True(TelegramBot.TryHandleBindingVoucher(new HomeMode(other.Avatar, other.Home), Token(login)));
-        Assert.Equal(bound.AccountId, Stored(other.AccountId).Avatar.AccountIdRedirect);
+        Assert.Equal(bound.AccountId, TestServer.Stored(other.AccountId).Avatar.AccountIdRedirect);
         Assert.False(TelegramBot.TryHandleBindingVoucher(new HomeMode(other.Avatar, other.Home), Token(login)));
     }
 
@@ -104,7 +100,7 @@ public class WebTests
         var home = new HomeMode(other.Avatar, other.Home);
         Assert.True(TelegramBot.TryHandleBindingVoucher(home, Token(login)));
         Assert.Contains("нет привязанного аккаунта", other.Home.NotificationFactory.Notifications.Last().MessageEntry);
-        Assert.Equal(0, Stored(other.AccountId).Avatar.AccountIdRedirect);
+        Assert.Equal(0, TestServer.Stored(other.AccountId).Avatar.AccountIdRedirect);
 
         string expired = Token(TelegramBot.CreateRegisterLink(Bot.NewUser(), null, TimeSpan.FromMilliseconds(1)));
         Thread.Sleep(20);
