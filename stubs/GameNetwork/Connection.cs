@@ -17,7 +17,6 @@ namespace Telrarix.Laser.Server.Networking
 
         public void Send(GameMessage message)
         {
-            message.Encode();
             ServerDiagnostics.RecordOutgoingPacket(message);
         }
 
