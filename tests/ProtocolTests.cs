@@ -73,6 +73,10 @@ public class ProtocolTests
         Assert.Equal("plain text", LogicCompressedString.Decode(read).GetString());
         Assert.Equal(string.Empty, LogicCompressedString.Decode(read).GetString());
         Assert.Null(LogicCompressedString.Decode(read));
+
+        var large = new ByteStream(16);
+        LogicCompressedString.Encode(new LogicCompressedString(new string('a', 1000000)), large);
+        Assert.InRange(LogicCompressedString.Decode(new ByteStream(large.GetByteArray())).GetString().Length, 1, 900000);
     }
 
     [Fact]

@@ -45,7 +45,14 @@ namespace Telrarix.Laser.Titan.DataStream
                     using (var zLibStream = new ZLibStream(memoryStream, CompressionMode.Decompress))
                     using (var resultStream = new MemoryStream())
                     {
-                        zLibStream.CopyTo(resultStream);
+                        // The string is held to the bound of the compressed bytes; a longer one fails as a bad stream.
+                        byte[] buffer = new byte[81920];
+                        int read;
+                        while ((read = zLibStream.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            resultStream.Write(buffer, 0, read);
+                            if (resultStream.Length > 900000) throw new InvalidDataException("Decompressed string is too long.");
+                        }
                         return new LogicCompressedString(System.Text.Encoding.UTF8.GetString(resultStream.ToArray()));
                     }
                 }
