@@ -89,6 +89,13 @@ public class BotTests
         var refused = Bot.Press(user, "admin:menu", Bot.LastMessageId(start));
         Assert.Equal("Нет доступа.", Bot.LastAnswer(refused));
         Assert.DoesNotContain("Панель администратора", Bot.Text(refused));
+
+        foreach (string action in new[] { "admin:backup", "admin:stats", "admin:audit", "admin:voucher:add:gems:100", "admin:voucher:create" })
+        {
+            refused = Bot.Press(user, action, Bot.LastMessageId(start));
+            Assert.Equal("Нет доступа.", Bot.LastAnswer(refused));
+            Assert.Contains("Выбери нужный раздел.", Bot.Text(refused));
+        }
     }
 
     [Fact]

@@ -32,6 +32,12 @@ namespace Telrarix.Laser.Server.Message
             string data = callback.Data ?? string.Empty;
             long telegramId = callback.From.Id;
 
+            if (data.StartsWith("admin:", StringComparison.Ordinal) && !IsAdmin(telegramId))
+            {
+                await botClient.AnswerCallbackQuery(callback.Id, "Нет доступа.", true, cancellationToken: cancellationToken);
+                return;
+            }
+
             switch (data)
             {
                 case "menu:main":
