@@ -128,7 +128,8 @@ namespace Telrarix.Laser.Server.SCID
             SCIDAccount account = Load(token);
             if (account != null) return account;
 
-            // A JWT token carries the account's scid in its payload, so look the account up by that.
+            // A JWT token carries the account's scid in its payload, so look the account up by that. The payload is not
+            // signed, so only the token that account holds is taken.
             try
             {
                 string[] parts = token.Split('.');
@@ -144,7 +145,7 @@ namespace Telrarix.Laser.Server.SCID
                             if (!string.IsNullOrEmpty(scid))
                             {
                                 account = LoadByScid(scid);
-                                if (account != null) return account;
+                                if (account != null && string.Equals(account.ScidToken, token, StringComparison.Ordinal)) return account;
                             }
                         }
                     }
