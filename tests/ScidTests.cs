@@ -76,7 +76,10 @@ public class ScidTests
         Assert.Equal("invalid_pin", Error(Api("account/create.confirm", new { email, pin = pin == "000000" ? "111111" : "000000" })));
         JsonElement data = Api("account/create.confirm", new { email, pin }).GetProperty("data");
         Assert.StartsWith("scid_", data.GetProperty("scid").GetString());
-        Assert.Equal(data.GetProperty("scid").GetString(), SCIDBase.LoadByToken(data.GetProperty("scidToken").GetString()).Scid);
+        SCIDAccount account = SCIDBase.LoadByToken(data.GetProperty("scidToken").GetString());
+        Assert.Equal(data.GetProperty("scid").GetString(), account.Scid);
+        Assert.Equal(0, account.GameAccountId);
+        Assert.Equal(account.BindToken, data.GetProperty("bindToken").GetString());
 
         Assert.Equal("rate_limited", Error(Api("account/create", new { email })));
     }

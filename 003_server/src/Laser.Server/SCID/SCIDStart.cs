@@ -225,7 +225,7 @@ return Ok();
 
     private static SCIDAccount CreateAccount(string identity, Account gameAccount = null)
     {
-        var account = new SCIDAccount { Identity = identity, Scid = "scid_" + Guid.NewGuid().ToString("N"), BindToken = Guid.NewGuid().ToString("N"), GameAccountId = gameAccount?.AccountId ?? 1, GamePassToken = gameAccount?.PassToken };
+        var account = new SCIDAccount { Identity = identity, Scid = "scid_" + Guid.NewGuid().ToString("N"), BindToken = Guid.NewGuid().ToString("N"), GameAccountId = gameAccount?.AccountId ?? 0, GamePassToken = gameAccount?.PassToken };
         account.ScidToken = CreateToken(account);
         SCIDBase.Create(account);
         return account;
