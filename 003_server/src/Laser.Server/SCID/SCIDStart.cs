@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.HttpOverrides;
 using Microsoft.Extensions.Logging;
 using Telrarix.Laser.Server.Networking.Session;
 using Telrarix.Laser.Server.Database;
@@ -49,6 +50,8 @@ public static class SCIDStart
                     });
                 });
                 var app = builder.Build();
+                // The client's address as the reverse proxy on this machine forwards it; X-Forwarded-For from anyone else is ignored.
+                app.UseForwardedHeaders(new ForwardedHeadersOptions { ForwardedHeaders = ForwardedHeaders.XForwardedFor });
                 app.Use(async (context, next) =>
                 {
                     var timer = System.Diagnostics.Stopwatch.StartNew();
@@ -238,8 +241,7 @@ return Ok();
     }
     private static Account GetGameAccount(HttpRequest request)
     {
-        var forwardedFor = request.Headers["X-Forwarded-For"].FirstOrDefault()?.Split(',')[0].Trim();
-        var remoteAddress = IPAddress.TryParse(forwardedFor, out var forwarded) ? forwarded : request.HttpContext.Connection.RemoteIpAddress;
+        var remoteAddress = request.HttpContext.Connection.RemoteIpAddress;
         if (remoteAddress == null) return null;
         var session = Sessions.Find(s =>
         {

@@ -46,8 +46,7 @@ namespace Telrarix.Laser.Server.SCID
         private static string GetAddress(HttpRequest request)
         {
             if (request == null) return "unknown";
-            string forwarded = request.Headers["X-Forwarded-For"].FirstOrDefault()?.Split(',')[0].Trim();
-            string raw = forwarded ?? request.HttpContext.Connection.RemoteIpAddress?.ToString();
+            string raw = request.HttpContext.Connection.RemoteIpAddress?.ToString();
             return IPAddress.TryParse(raw, out IPAddress parsed) ? parsed.ToString() : raw ?? "unknown";
         }
     }
