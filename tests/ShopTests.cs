@@ -85,7 +85,8 @@ public class ShopTests
         string gems = Buy(user, "gems_80");
         string vip = Buy(user, "vip_1m");
 
-        Assert.Equal(HttpStatusCode.OK, Callback($"{{\"id\":\"t1\",\"status\":\"CONFIRMED\",\"payload\":\"{gems}\"}}"));
+        string confirmed = $"{{\"id\":\"t1\",\"status\":\"CONFIRMED\",\"payload\":\"{gems}\"}}";
+        Assert.All(Task.WhenAll(Task.Run(() => Callback(confirmed)), Task.Run(() => Callback(confirmed))).Result, s => Assert.Equal(HttpStatusCode.OK, s));
         Assert.Equal(80, TestServer.Stored(account.AccountId).Avatar.Diamonds);
         Bot.WaitForMessage(user, "Платёж подтверждён");
 

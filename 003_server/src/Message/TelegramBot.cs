@@ -66,17 +66,22 @@ namespace Telrarix.Laser.Server.Message
                 }
 
                 PaymentState? paymentState;
+                bool confirmed = string.Equals(status, "CONFIRMED", StringComparison.OrdinalIgnoreCase);
                 lock (SyncRoot)
                 {
                     PaymentStates.TryGetValue(payload, out paymentState);
+                    if (paymentState != null)
+                    {
+                        paymentState.Status = status ?? paymentState.Status;
+                        paymentState.TransactionId = transactionId ?? paymentState.TransactionId;
+                        // A confirmed payment leaves the list before its delivery, so a second confirmation finds nothing to deliver.
+                        if (confirmed) PaymentStates.Remove(payload);
+                    }
                 }
 
                 if (paymentState != null)
                 {
-                    paymentState.Status = status ?? paymentState.Status;
-                    paymentState.TransactionId = transactionId ?? paymentState.TransactionId;
-
-                    if (string.Equals(status, "CONFIRMED", StringComparison.OrdinalIgnoreCase) && DeliverProduct(paymentState))
+                    if (confirmed && DeliverProduct(paymentState))
                     {
                         lock (SyncRoot)
                         {
@@ -92,7 +97,11 @@ namespace Telrarix.Laser.Server.Message
                     }
                     else
                     {
-                        SavePaymentStates();
+                        lock (SyncRoot)
+                        {
+                            if (confirmed) PaymentStates[payload] = paymentState;
+                            SavePaymentStates();
+                        }
                     }
                 }
 

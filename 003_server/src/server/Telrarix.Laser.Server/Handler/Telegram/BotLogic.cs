@@ -437,8 +437,20 @@ public static partial class TelegramBot
 
         if (string.Equals(status, "CONFIRMED", StringComparison.OrdinalIgnoreCase))
         {
-            if (!DeliverProduct(paymentState))
+            // Taken out before its delivery, so this check and the payment callback deliver it once between them.
+            bool claimed;
+            lock (SyncRoot)
             {
+                claimed = PaymentStates.Remove(paymentId);
+            }
+
+            if (claimed && !DeliverProduct(paymentState))
+            {
+                lock (SyncRoot)
+                {
+                    PaymentStates[paymentId] = paymentState;
+                    SavePaymentStates();
+                }
                 await botClient.AnswerCallbackQuery(callback.Id, "Платёж подтверждён, но зачисление не удалось.", showAlert: true, cancellationToken: cancellationToken);
                 return;
             }
