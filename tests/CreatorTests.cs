@@ -62,10 +62,16 @@ public class CreatorTests
         Assert.Contains("Заявка отправлена", Say(user, "Shorts"));
         Assert.Contains("Заявка на креатора", Bot.Text(Bot.Chat(Bot.Admin)));
 
-        Bot.Press(Bot.Admin, AdminButton(code, "admin:creator:approve:"));
+        string approve = AdminButton(code, "admin:creator:approve:");
+        Bot.Press(Bot.Admin, approve);
         Bot.WaitForMessage(user, "Заявка на креатора одобрена");
         Assert.Equal(1, TestServer.Stored(account.AccountId).Avatar.CreatorLevel);
         Assert.Contains($"\"Code\": \"{code}\"", CreatorsFile());
+        ManageFromAdmin(user, "admin:creator:elixir:");
+        Say(Bot.Admin, "40");
+        Assert.Equal("Заявка не найдена.", Bot.LastAnswer(Bot.Press(Bot.Admin, approve, Bot.LastMessageId(Bot.Chat(Bot.Admin)))));
+        ManageFromAdmin(user, "admin:creator:elixir:");
+        Assert.Contains("Теперь: <b>41</b>", Say(Bot.Admin, "1"));
 
         long other = Bot.NewUser();
         Bot.Bind(other);
@@ -99,8 +105,10 @@ public class CreatorTests
         Assert.Contains("Награда выдана: Начислено 100 эликсиров", Say(Bot.Admin, "elixir 100"));
 
         SendVideo("second");
-        Bot.Press(Bot.Admin, AdminButton("youtu.be/second", "admin:reward:grant:"));
+        string grant = AdminButton("youtu.be/second", "admin:reward:grant:");
+        Bot.Press(Bot.Admin, grant);
         Bot.WaitForMessage(user, "Начислено 20 эликсиров");
+        Assert.Equal("Заявка не найдена.", Bot.LastAnswer(Bot.Press(Bot.Admin, grant, Bot.LastMessageId(Bot.Chat(Bot.Admin)))));
 
         SendVideo("third");
         Bot.Press(Bot.Admin, AdminButton("youtu.be/third", "admin:reward:reject:"));

@@ -23,7 +23,7 @@ public static partial class TelegramBot
             return;
         }
 
-        if (!CreatorRewardRequests.TryGetValue(requestId, out CreatorRewardRequest? request))
+        if (!CreatorRewardRequests.TryGetValue(requestId, out CreatorRewardRequest? request) || !string.Equals(request.Status, "pending", StringComparison.OrdinalIgnoreCase))
         {
             await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", true, cancellationToken: cancellationToken);
             return;

@@ -146,7 +146,7 @@ namespace Telrarix.Laser.Server.Message
 
         private static async Task ApproveCreatorApplicationAsync(ITelegramBotClient botClient, CallbackQuery callback, string applicationIdRaw, CancellationToken cancellationToken)
         {
-            if (!long.TryParse(applicationIdRaw, out var applicationId) || !CreatorApplications.TryGetValue(applicationId, out var application))
+            if (!long.TryParse(applicationIdRaw, out var applicationId) || !CreatorApplications.TryGetValue(applicationId, out var application) || !string.Equals(application.Status, "pending", StringComparison.OrdinalIgnoreCase))
             {
                 await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", showAlert: true, cancellationToken: cancellationToken);
                 return;
