@@ -1,529 +1,472 @@
 using System.Collections.Concurrent;
-using System.Text;
+using System.Data;
+using System.Data.Common;
 using System.Text.Json;
+using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
-using Spectre.Console;
-using Telrarix.Laser.Logic.Message;
+using Telrarix.Laser.Logic.Helper;
+using Telrarix.Laser.Logic.Home;
+using Telrarix.Laser.Logic.Message.Account.Auth;
 using Telrarix.Laser.Server.Database;
 using Telrarix.Laser.Server.Database.Models;
-using Telrarix.Laser.Server.Handler;
-using Telrarix.Laser.Server.Logic.Game;
+using Telrarix.Laser.Server.Logic;
 using Telrarix.Laser.Server.Networking.Session;
 using Telrarix.Laser.Server.Settings;
+using Telrarix.Laser.Titan.DataStream;
 using Telegram.Bot;
+using Telegram.Bot.Exceptions;
 using Telegram.Bot.Polling;
 using Telegram.Bot.Types;
+using Telegram.Bot.Types.Enums;
 using Telegram.Bot.Types.ReplyMarkups;
-using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
-using Telrarix.Laser.Logic.Command.Home;
-using Telrarix.Laser.Logic.Home;
-using Telrarix.Laser.Logic.Message.Home;
-using Telrarix.Laser.Logic.Util;
-using Telrarix.Laser.Titan.DataStream;
-using Telrarix.Laser.Logic.Home.Items;
-using JsonSerializer = System.Text.Json.JsonSerializer;
+using Account = Telrarix.Laser.Server.Database.Models.Account;
+using Alliance = Telrarix.Laser.Server.Logic.Alliance.Alliance;
+using Task = System.Threading.Tasks.Task;
 
 namespace Telrarix.Laser.Server.Message
 {
     public static partial class TelegramBot
     {
-        public static async Task HandlePlategaCallbackAsync(System.Net.HttpListenerContext context)
+        private static CancellationTokenSource? BotCancellation;
+        private static TelegramBotClient? BotClient;
+        private const string PublicWebBaseUrl = "https://brawlhub.example";
+        private const int CreatorVipMonthElixirCost = 125;
+        private const string SupportUsername = "@support_desk";
+
+        public static void Start()
         {
-            try
+            EnsureStorage();
+            LoadPaymentStates();
+            LoadCreatorApplications();
+            LoadCreatorProfiles();
+            LoadCreatorRewardRequests();
+            LoadCreatorUpgradeRequests();
+            SyncCreatorCodeFile();
+
+            if (string.IsNullOrWhiteSpace(Configuration.Instance?.TelegramBotToken))
             {
-                if (!IsPaymentConfigured())
-                {
-                    context.Response.StatusCode = 503;
-                    await RespondPlainAsync(context.Response, "Platega is not configured.");
-                    return;
-                }
-
-                string? merchantId = context.Request.Headers["X-MerchantId"];
-                string? secret = context.Request.Headers["X-Secret"];
-
-                if (!string.Equals(merchantId, Configuration.Instance.PlategaMerchantId, StringComparison.Ordinal) ||
-                    !string.Equals(secret, Configuration.Instance.PlategaSecret, StringComparison.Ordinal))
-                {
-                    context.Response.StatusCode = 401;
-                    await RespondPlainAsync(context.Response, "Unauthorized");
-                    return;
-                }
-
-                using StreamReader reader = new(context.Request.InputStream, context.Request.ContentEncoding ?? Encoding.UTF8);
-                string body = await reader.ReadToEndAsync();
-                JsonElement root = JsonSerializer.Deserialize<JsonElement>(body);
-
-                string? payload = root.TryGetProperty("payload", out var payloadProp) ? payloadProp.GetString() : null;
-                string? status = root.TryGetProperty("status", out var statusProp) ? statusProp.GetString() : null;
-                string? transactionId = root.TryGetProperty("id", out var transactionProp) ? transactionProp.GetString() : null;
-
-                if (string.IsNullOrWhiteSpace(payload))
-                {
-                    context.Response.StatusCode = 400;
-                    await RespondPlainAsync(context.Response, "Missing payload");
-                    return;
-                }
-
-                PaymentState? paymentState;
-                bool confirmed = string.Equals(status, "CONFIRMED", StringComparison.OrdinalIgnoreCase);
-                lock (SyncRoot)
-                {
-                    PaymentStates.TryGetValue(payload, out paymentState);
-                    if (paymentState != null)
-                    {
-                        paymentState.Status = status ?? paymentState.Status;
-                        paymentState.TransactionId = transactionId ?? paymentState.TransactionId;
-                        // A confirmed payment leaves the list before its delivery, so a second confirmation finds nothing to deliver.
-                        if (confirmed) PaymentStates.Remove(payload);
-                    }
-                }
-
-                if (paymentState != null)
-                {
-                    if (confirmed && DeliverProduct(paymentState))
-                    {
-                        lock (SyncRoot)
-                        {
-                            PaymentStates.Remove(payload);
-                            SavePaymentStates();
-                        }
-
-                        if (BotClient != null)
-                            await BotClient.SendMessage(paymentState.UserId,
-                                $"✅ <b>Платёж подтверждён</b>\n\n" +
-                                $"Товар <b>{(Escape(GetProductName(paymentState.ProductType, paymentState.Amount)))}</b> зачислен на <code>{(Escape(paymentState.Tag))}</code>.",
-                                parseMode: Telegram.Bot.Types.Enums.ParseMode.Html);
-                    }
-                    else
-                    {
-                        lock (SyncRoot)
-                        {
-                            if (confirmed) PaymentStates[payload] = paymentState;
-                            SavePaymentStates();
-                        }
-                    }
-                }
-
-                context.Response.StatusCode = 200;
-                await RespondPlainAsync(context.Response, "OK");
+                Logger.Warning("Telegram bot token is not configured. Binding/login links will work only via stored tokens.");
+                return;
             }
-            catch (Exception ex)
+
+            BotCancellation = new CancellationTokenSource();
+            BotClient = new TelegramBotClient(new TelegramBotClientOptions(Configuration.Instance.TelegramBotToken, string.IsNullOrWhiteSpace(Configuration.Instance.TelegramApiUrl) ? null : Configuration.Instance.TelegramApiUrl));
+            var receiverOptions = new ReceiverOptions
             {
-                Logger.Exception("Platega callback failed", ex);
-                context.Response.StatusCode = 500;
-                await RespondPlainAsync(context.Response, "Error");
-            }
+                AllowedUpdates = Array.Empty<UpdateType>()
+            };
+
+            BotClient.StartReceiving(
+                HandleUpdateAsync,
+                HandlePollingErrorAsync,
+                receiverOptions,
+                BotCancellation.Token);
+
+            _ = Task.Run(LogBotIdentityAsync);
+            Logger.Info("Telegram bot with inline menus initialized.");
         }
 
-        private static async Task RespondPlainAsync(System.Net.HttpListenerResponse response, string text)
+        public static bool TryGetPendingInfo(string token, out string tag, out DateTime expiresAtUtc, out string mode)
         {
-            byte[] buffer = System.Text.Encoding.UTF8.GetBytes(text);
-            response.ContentType = "text/plain; charset=utf-8";
-            response.ContentLength64 = buffer.Length;
-            await response.OutputStream.WriteAsync(buffer, 0, buffer.Length);
-            response.OutputStream.Close();
-        }
-
-        private static bool DeliverProduct(PaymentState paymentState)
-        {
-            Account? account = Accounts.Load(LogicLongCodeGenerator.ToId(paymentState.Tag));
-            if (account == null)
+            tag = null;
+            expiresAtUtc = default;
+            mode = null;
+            if (string.IsNullOrWhiteSpace(token))
             {
-                Logger.Warning($"Platega delivery skipped: account {paymentState.Tag} not found.");
                 return false;
             }
 
-            switch (paymentState.ProductType)
+            lock (SyncRoot)
             {
-                case "gems":
-                    AdminConsoleTools.GrantCurrency(account, "gems", paymentState.Amount, "platega");
-                    break;
-                case "vip":
-                case "premium":
-                    if (account.Home.PremiumEndTime < DateTime.UtcNow)
-                        account.Home.PremiumEndTime = DateTime.UtcNow.AddMonths(paymentState.Amount);
-                    else
-                        account.Home.PremiumEndTime = account.Home.PremiumEndTime.AddMonths(paymentState.Amount);
-                    account.Avatar.IsPremium = true;
-                    account.Avatar.PremiumLevel = 1;
-                    account.Avatar.AddDiamonds(170);
-                    Accounts.Save(account);
-                    AdminConsoleTools.RefreshOnlineAccount(account.AccountId, "platega-vip");
-                    break;
-                default:
-                    Logger.Warning($"Unsupported Platega product type: {paymentState.ProductType}");
+                var links = LoadPendingLinks();
+                var record = links.FirstOrDefault(link =>
+                    string.Equals(link.Token, token, StringComparison.OrdinalIgnoreCase) &&
+                    !link.Consumed);
+                if (CleanupPendingLinks(links))
+                {
+                    SavePendingLinks(links);
+                }
+
+                if (record == null)
+                {
                     return false;
+                }
+
+                tag = NormalizeAccountTag(record.AccountTag) ?? $"TG:{record.TelegramId}";
+                expiresAtUtc = record.ExpiresAtUtc;
+                mode = record.Mode;
+                return true;
+            }
+        }
+
+        public static bool TryHandleBindingVoucher(HomeMode homeMode, string token)
+        {
+            if (homeMode?.Avatar == null || string.IsNullOrWhiteSpace(token))
+            {
+                return false;
             }
 
-            Notification notification = new Notification
+            lock (SyncRoot)
             {
-                Id = 81,
-                MessageEntry = $"<c6>Покупка {GetProductName(paymentState.ProductType, paymentState.Amount)} успешно зачислена. Спасибо за поддержку!</c>"
-            };
-
-            account.Home.NotificationFactory ??= new NotificationFactory();
-            account.Home.NotificationFactory.Add(notification);
-            Accounts.Save(account);
-
-            if (Sessions.IsSessionActive(account.AccountId))
-            {
-                Sessions.GetSession(account.AccountId)?.GameListener?.SendTCPMessage(new AvailableServerCommandMessage
+                var links = LoadPendingLinks();
+                var record = links.FirstOrDefault(link =>
+                    string.Equals(link.Token, token, StringComparison.OrdinalIgnoreCase) &&
+                    !link.Consumed);
+                if (record == null)
                 {
-                    Command = new LogicAddNotificationCommand
-                    {
-                        Notification = notification
-                    }
-                });
+                    return false;
+                }
+
+                if (record.ExpiresAtUtc <= DateTime.UtcNow)
+                {
+                    record.Consumed = true;
+                    SavePendingLinks(links);
+                    PushNotification(homeMode, "Срок действия ссылки истёк. Запросите новую ссылку в Telegram.");
+                    return true;
+                }
+
+                var actualMode = (record.Mode ?? "voucher").Trim().ToLowerInvariant();
+
+                switch (actualMode)
+                {
+                    case "register":
+                        HandleRegister(homeMode, record, links);
+                        return true;
+                    case "login":
+                        HandleLogin(homeMode, record, links);
+                        return true;
+                    default:
+                        return false;
+                }
             }
-
-            Logger.Success($"Platega delivered {paymentState.ProductType}:{paymentState.Amount} to {paymentState.Tag}");
-            return true;
         }
 
-        private static string Escape(string? value)
+        public static string CreateRegisterLink(long telegramId, string telegramUsername, TimeSpan lifetime)
         {
-            return string.IsNullOrEmpty(value) ? "-" : value.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+            var record = CreatePendingLink("register", telegramId, telegramUsername, 0, null, lifetime);
+            return BuildLink(record);
         }
 
-        private static ShopProduct? GetShopProduct(string productId)
+        public static bool TryCreateLoginLinkForAccount(long accountId, TimeSpan lifetime, out string url, out string error)
         {
-            return ShopProducts.FirstOrDefault(x => string.Equals(x.Id, productId, StringComparison.OrdinalIgnoreCase));
-        }
+            url = null;
+            error = null;
 
-        private static string BuildPaymentSummary(PaymentState state)
-        {
-            ShopProduct? product = ShopProducts.FirstOrDefault(x => x.Type == state.ProductType && x.Amount == state.Amount);
-            return
-                $"🆔 <code>{Escape(state.PaymentId[..Math.Min(8, state.PaymentId.Length)])}</code>\n" +
-                $"📦 {Escape(GetProductName(state.ProductType, state.Amount))}\n" +
-                $"🏷 <code>{Escape(state.Tag)}</code>\n" +
-                $"💰 {(product != null ? FormatShopPrice(product) : $"{state.PriceRub:0.##} 💸")}\n" +
-                $"📍 {Escape(GetPaymentStatusLabel(state.Status))}\n" +
-                $"🕒 {state.CreatedAtUtc:dd.MM.yyyy HH:mm} UTC";
-        }
-
-        private static string GetPaymentStatusLabel(string? status)
-        {
-            return (status ?? string.Empty).Trim().ToUpperInvariant() switch
+            lock (SyncRoot)
             {
-                "CREATED" => "создан",
-                "PENDING" => "ожидает оплаты",
-                "WAITING" => "ожидает подтверждения",
-                "CONFIRMED" => "подтверждён",
-                "FAILED" => "ошибка",
-                "CANCELED" => "отменён",
-                "" => "неизвестно",
-                _ => string.IsNullOrWhiteSpace(status) ? "неизвестно" : status
-            };
+                var bindings = LoadBindings();
+                var binding = bindings.FirstOrDefault(x => x.AccountId == accountId);
+                if (binding == null)
+                {
+                    error = "Для этого аккаунта нет Telegram-привязки.";
+                    return false;
+                }
+
+                var record = CreatePendingLink("login", binding.TelegramId, binding.TelegramUsername, binding.AccountId, binding.AccountTag, lifetime);
+                url = BuildLink(record);
+                return true;
+            }
         }
 
-        private static string GetProductName(string productType, int amount)
-        {
-            return productType switch
-            {
-                "gems" => $"{amount} гемов",
-                "vip" => amount == 1 ? "VIP на 1 месяц" : $"VIP на {amount} мес.",
-                "premium" => $"Premium на {amount} мес.",
-                _ => productType
-            };
-        }
-
-        private static string FormatShopPrice(ShopProduct product)
-        {
-            return $"{product.PriceRub:0.##} ₽";
-        }
-
-        private static bool IsPaymentConfigured()
-        {
-            return !string.IsNullOrWhiteSpace(Configuration.Instance?.PlategaMerchantId) &&
-                   !string.IsNullOrWhiteSpace(Configuration.Instance?.PlategaSecret);
-        }
-
-        private static string GetPlategaBaseUrl()
-        {
-            string? baseUrl = Configuration.Instance?.PlategaBaseUrl;
-            return string.IsNullOrWhiteSpace(baseUrl) ? "https://app.platega.io/" : baseUrl.TrimEnd('/') + "/";
-        }
-
-        private static void LoadPaymentStates()
+        public static void BindTelegramToAccount(long accountId, long telegramId, string telegramUsername)
         {
             lock (SyncRoot)
             {
-                if (!System.IO.File.Exists(PaymentsPath))
+                var account = Database.Accounts.Load(accountId);
+                if (account == null)
                 {
-                    PaymentStates.Clear();
-                    return;
+                    throw new InvalidOperationException($"Аккаунт {accountId} не найден.");
                 }
 
+                var bindings = LoadBindings();
+                bindings.RemoveAll(x => x.AccountId == accountId || x.TelegramId == telegramId);
+                bindings.Add(BuildBindingRecord(account, telegramId, telegramUsername));
+                SaveBindings(bindings);
+            }
+        }
+
+        public static bool TryUnbindTelegram(long telegramId, out TelegramBindingRecord binding)
+        {
+            lock (SyncRoot)
+            {
+                var bindings = LoadBindings();
+                binding = bindings.FirstOrDefault(x => x.TelegramId == telegramId);
+                if (binding == null)
+                {
+                    return false;
+                }
+
+                bindings.RemoveAll(x => x.TelegramId == telegramId);
+                SaveBindings(bindings);
+
+                var links = LoadPendingLinks();
+                links.RemoveAll(x => x.TelegramId == telegramId);
+                SavePendingLinks(links);
+                binding = NormalizeBindingRecord(binding);
+                return true;
+            }
+        }
+
+        public static TelegramBindingRecord[] GetBindingsSnapshot()
+        {
+            lock (SyncRoot)
+            {
+                return LoadBindings()
+                    .Select(NormalizeBindingRecord)
+                    .OrderBy(x => x.TelegramId)
+                    .ToArray();
+            }
+        }
+
+        public static TelegramBindingRecord GetBindingByTelegramId(long telegramId)
+        {
+            lock (SyncRoot)
+            {
+                var binding = LoadBindings().FirstOrDefault(x => x.TelegramId == telegramId);
+                return binding != null ? NormalizeBindingRecord(binding) : null;
+            }
+        }
+
+        public static bool TryCreateLoginLinkForTelegram(long telegramId, TimeSpan lifetime, out string url, out string error)
+        {
+            url = null;
+            error = null;
+
+            var binding = GetBindingByTelegramId(telegramId);
+            if (binding == null)
+            {
+                error = "Сначала привяжи аккаунт.";
+                return false;
+            }
+
+            return TryCreateLoginLinkForAccount(binding.AccountId, lifetime, out url, out error);
+        }
+
+        private static void HandleRegister(HomeMode homeMode, PendingLinkRecord record, List<PendingLinkRecord> pendingLinks)
+        {
+            var account = Database.Accounts.Load(homeMode.Avatar.AccountId);
+            if (account == null)
+            {
+                PushNotification(homeMode, "Не удалось загрузить аккаунт для привязки.");
+                return;
+            }
+
+            var bindings = LoadBindings();
+            bindings.RemoveAll(x => x.AccountId == account.AccountId || x.TelegramId == record.TelegramId);
+            bindings.Add(BuildBindingRecord(account, record.TelegramId, record.TelegramUsername));
+
+            record.AccountId = account.AccountId;
+            record.AccountTag = NormalizeAccountTag(record.AccountTag) ?? BuildAccountTag(account.AccountId);
+            record.Consumed = true;
+
+            SaveBindings(bindings);
+            SavePendingLinks(pendingLinks);
+
+            PushNotification(homeMode, $"Telegram успешно привязан к аккаунту {account.Avatar.Name} ({record.AccountTag}).");
+            NotifyTelegramBindingSucceeded(record.TelegramId, account, record.AccountTag);
+            Logger.Success($"Telegram {record.TelegramId} linked to {account.Avatar.Name}#{account.AccountId}");
+        }
+
+        private static void NotifyTelegramBindingSucceeded(long telegramId, Account account, string accountTag)
+        {
+            if (BotClient == null || telegramId <= 0 || account == null)
+            {
+                return;
+            }
+
+            var tag = NormalizeAccountTag(accountTag) ?? BuildAccountTag(account.AccountId);
+            _ = Task.Run(async () =>
+            {
                 try
                 {
-                    string jsonData = System.IO.File.ReadAllText(PaymentsPath);
-                    Dictionary<string, PaymentState>? states = JsonSerializer.Deserialize<Dictionary<string, PaymentState>>(jsonData);
-
-                    if (states == null)
-                    {
-                        states = new Dictionary<string, PaymentState>(StringComparer.OrdinalIgnoreCase);
-                    }
-
-                    PaymentStates.Clear();
-                    foreach (KeyValuePair<string, PaymentState> item in states)
-                        PaymentStates[item.Key] = item.Value;
+                    await BotClient.SendMessage(
+                        telegramId,
+                        TrimTelegram("✅ <b>Аккаунт привязан</b>\n\n👤 <b>Ник:</b> " + Escape(account.Avatar.Name) + "\n🏷 <b>Тег:</b> <code>" + Escape(tag) + "</code>\n\nТеперь можно входить в игру и получать услуги через Telegram."),
+                        parseMode: ParseMode.Html,
+                        replyMarkup: BuildAccountMenuKeyboard(telegramId));
                 }
-                catch (Exception ex)
+                catch
                 {
-                    Logger.Exception("Failed to load Telegram payment states", ex);
-                    PaymentStates.Clear();
-                }
-            }
-        }
-
-        private static void SavePaymentStates()
-        {
-            lock (SyncRoot)
-            {
-                string jsonData = JsonSerializer.Serialize(PaymentStates, new JsonSerializerOptions
-                {
-                    WriteIndented = true
-                });
-                System.IO.File.WriteAllText(PaymentsPath, jsonData);
-            }
-        }
-
-        private static void LoadCreatorApplications()
-        {
-            lock (SyncRoot)
-            {
-                if (!System.IO.File.Exists(CreatorApplicationsPath))
-                {
-                    CreatorApplications.Clear();
-                    NextCreatorApplicationId = 1;
-                    return;
-                }
-
-                try
-                {
-                    string jsonData = System.IO.File.ReadAllText(CreatorApplicationsPath);
-                    Dictionary<long, CreatorApplicationRecord>? applications = JsonSerializer.Deserialize<Dictionary<long, CreatorApplicationRecord>>(jsonData);
-                    if (applications == null)
-                        applications = [];
-
-                    CreatorApplications.Clear();
-                    foreach (KeyValuePair<long, CreatorApplicationRecord> item in applications)
-                        CreatorApplications[item.Key] = item.Value;
-
-                    NextCreatorApplicationId = CreatorApplications.Count == 0 ? 1 : CreatorApplications.Keys.Max() + 1;
-                }
-                catch (Exception ex)
-                {
-                    Logger.Exception("Failed to load creator applications", ex);
-                    CreatorApplications.Clear();
-                    NextCreatorApplicationId = 1;
-                }
-            }
-        }
-
-        private static void SaveCreatorApplications()
-        {
-            lock (SyncRoot)
-            {
-                string jsonData = JsonSerializer.Serialize(CreatorApplications, new JsonSerializerOptions
-                {
-                    WriteIndented = true
-                });
-                System.IO.File.WriteAllText(CreatorApplicationsPath, jsonData);
-            }
-        }
-
-        private static void LoadCreatorProfiles()
-        {
-            lock (SyncRoot)
-            {
-                if (!System.IO.File.Exists(CreatorProfilesPath))
-                {
-                    CreatorProfiles.Clear();
-                    return;
-                }
-
-                try
-                {
-                    string jsonData = System.IO.File.ReadAllText(CreatorProfilesPath);
-                    Dictionary<long, CreatorProfile>? profiles = JsonSerializer.Deserialize<Dictionary<long, CreatorProfile>>(jsonData);
-                    if (profiles == null)
-                        profiles = [];
-
-                    CreatorProfiles.Clear();
-                    foreach (KeyValuePair<long, CreatorProfile> item in profiles)
-                        CreatorProfiles[item.Key] = item.Value;
-                }
-                catch (Exception ex)
-                {
-                    Logger.Exception("Failed to load creator profiles", ex);
-                    CreatorProfiles.Clear();
-                }
-            }
-        }
-
-        private static void SaveCreatorProfiles()
-        {
-            lock (SyncRoot)
-            {
-                string jsonData = JsonSerializer.Serialize(CreatorProfiles, new JsonSerializerOptions
-                {
-                    WriteIndented = true
-                });
-                System.IO.File.WriteAllText(CreatorProfilesPath, jsonData);
-            }
-        }
-
-        private static void LoadCreatorRewardRequests()
-        {
-            lock (SyncRoot)
-            {
-                if (!System.IO.File.Exists(CreatorRewardRequestsPath))
-                {
-                    CreatorRewardRequests.Clear();
-                    NextCreatorRewardRequestId = 1;
-                    return;
-                }
-
-                try
-                {
-                    string jsonData = System.IO.File.ReadAllText(CreatorRewardRequestsPath);
-                    Dictionary<long, CreatorRewardRequest>? requests = JsonSerializer.Deserialize<Dictionary<long, CreatorRewardRequest>>(jsonData);
-                    if (requests == null)
-                        requests = [];
-
-                    CreatorRewardRequests.Clear();
-                    foreach (KeyValuePair<long, CreatorRewardRequest> item in requests)
-                        CreatorRewardRequests[item.Key] = item.Value;
-
-                    NextCreatorRewardRequestId = CreatorRewardRequests.Count == 0 ? 1 : CreatorRewardRequests.Keys.Max() + 1;
-                }
-                catch (Exception ex)
-                {
-                    Logger.Exception("Failed to load creator reward requests", ex);
-                    CreatorRewardRequests.Clear();
-                    NextCreatorRewardRequestId = 1;
-                }
-            }
-        }
-
-        private static void SaveCreatorRewardRequests()
-        {
-            lock (SyncRoot)
-            {
-                string jsonData = JsonSerializer.Serialize(CreatorRewardRequests, new JsonSerializerOptions
-                {
-                    WriteIndented = true
-                });
-                System.IO.File.WriteAllText(CreatorRewardRequestsPath, jsonData);
-            }
-        }
-
-        private static void LoadCreatorUpgradeRequests()
-        {
-            lock (SyncRoot)
-            {
-                if (!System.IO.File.Exists(CreatorUpgradeRequestsPath))
-                {
-                    CreatorUpgradeRequests.Clear();
-                    NextCreatorUpgradeRequestId = 1;
-                    return;
-                }
-
-                try
-                {
-                    string jsonData = System.IO.File.ReadAllText(CreatorUpgradeRequestsPath);
-                    Dictionary<long, CreatorUpgradeRequest>? requests = JsonSerializer.Deserialize<Dictionary<long, CreatorUpgradeRequest>>(jsonData);
-                    if (requests == null)
-                        requests = [];
-
-                    CreatorUpgradeRequests.Clear();
-                    foreach (KeyValuePair<long, CreatorUpgradeRequest> item in requests)
-                        CreatorUpgradeRequests[item.Key] = item.Value;
-
-                    NextCreatorUpgradeRequestId = CreatorUpgradeRequests.Count == 0 ? 1 : CreatorUpgradeRequests.Keys.Max() + 1;
-                }
-                catch (Exception ex)
-                {
-                    Logger.Exception("Failed to load creator upgrade requests", ex);
-                    CreatorUpgradeRequests.Clear();
-                    NextCreatorUpgradeRequestId = 1;
-                }
-            }
-        }
-
-        private static void SaveCreatorUpgradeRequests()
-        {
-            lock (SyncRoot)
-            {
-                string jsonData = JsonSerializer.Serialize(CreatorUpgradeRequests, new JsonSerializerOptions
-                {
-                    WriteIndented = true
-                });
-                System.IO.File.WriteAllText(CreatorUpgradeRequestsPath, jsonData);
-            }
-        }
-
-        private static void PushNotification(HomeMode homeMode, string message)
-        {
-            Notification notification = new()
-            {
-                Id = 81,
-                MessageEntry = $"<c6>{message}</c>"
-            };
-
-            homeMode.Home.NotificationFactory.Add(notification);
-            homeMode.GameListener?.SendTCPMessage(new AvailableServerCommandMessage
-            {
-                Command = new LogicAddNotificationCommand
-                {
-                    Notification = notification
                 }
             });
         }
 
-        private static void EnsureStorage()
+        private static void HandleLogin(HomeMode homeMode, PendingLinkRecord record, List<PendingLinkRecord> pendingLinks)
         {
-            Directory.CreateDirectory(JsonDirectory);
-            EnsureFile(BindingsPath);
-            EnsureFile(PendingPath);
-            EnsureFile(PaymentsPath, "{}");
-            EnsureFile(CreatorApplicationsPath, "{}");
-            EnsureFile(CreatorProfilesPath, "{}");
-            EnsureFile(CreatorRewardRequestsPath, "{}");
-            EnsureFile(CreatorUpgradeRequestsPath, "{}");
+            var bindings = LoadBindings();
+            var binding = bindings.FirstOrDefault(x => x.TelegramId == record.TelegramId);
+            if (binding == null)
+            {
+                record.Consumed = true;
+                SavePendingLinks(pendingLinks);
+                PushNotification(homeMode, "Для этого Telegram нет привязанного аккаунта.");
+                return;
+            }
+
+            var currentAccount = Database.Accounts.Load(homeMode.Avatar.AccountId);
+            if (currentAccount == null)
+            {
+                PushNotification(homeMode, "Не удалось подготовить вход в привязанный аккаунт.");
+                return;
+            }
+
+            if (binding.AccountId == currentAccount.AccountId)
+            {
+                record.Consumed = true;
+                binding.LastLoginAtUtc = DateTime.UtcNow;
+                SaveBindings(bindings);
+                SavePendingLinks(pendingLinks);
+                PushNotification(homeMode, "Этот Telegram уже привязан к текущему аккаунту.");
+                return;
+            }
+
+            currentAccount.Avatar.AccountIdRedirect = binding.AccountId;
+            Database.Accounts.Save(currentAccount);
+
+            record.Consumed = true;
+            binding.LastLoginAtUtc = DateTime.UtcNow;
+            SaveBindings(bindings);
+            SavePendingLinks(pendingLinks);
+
+            if (Sessions.IsSessionActive(currentAccount.AccountId))
+            {
+                var activeSession = Sessions.GetSession(currentAccount.AccountId);
+                activeSession?.GameListener?.SendTCPMessage(new AuthenticationFailedMessage
+                {
+                    Message = $"Выполняется вход в привязанный аккаунт {binding.AccountTag}. Откройте игру снова."
+                });
+                Sessions.Remove(currentAccount.AccountId);
+            }
+
+            Logger.Success($"Prepared linked-account login from {currentAccount.AccountId} to {binding.AccountId}");
         }
 
-        private static void EnsureFile(string path, string defaultContent = "[]")
-        {
-            if (!System.IO.File.Exists(path))
-                System.IO.File.WriteAllText(path, defaultContent);
-        }
-
-        private static List<TelegramBindingRecord> LoadBindings()
+        private static PendingLinkRecord CreatePendingLink(string mode, long telegramId, string telegramUsername, long accountId, string accountTag, TimeSpan lifetime)
         {
             EnsureStorage();
-            return JsonConvert.DeserializeObject<List<TelegramBindingRecord>>(System.IO.File.ReadAllText(BindingsPath)) ?? [];
+
+            if (lifetime <= TimeSpan.Zero)
+            {
+                lifetime = TimeSpan.FromMinutes(15);
+            }
+
+            lock (SyncRoot)
+            {
+                var links = LoadPendingLinks();
+                CleanupPendingLinks(links);
+                links.RemoveAll(x => x.TelegramId == telegramId && string.Equals(x.Mode, mode, StringComparison.OrdinalIgnoreCase));
+
+                var record = new PendingLinkRecord
+                {
+                    Token = Guid.NewGuid().ToString("N"),
+                    Mode = mode,
+                    TelegramId = telegramId,
+                    TelegramUsername = telegramUsername,
+                    AccountId = accountId,
+                    AccountTag = NormalizeAccountTag(accountTag),
+                    ExpiresAtUtc = DateTime.UtcNow.Add(lifetime),
+                    CreatedAtUtc = DateTime.UtcNow,
+                    Consumed = false
+                };
+
+                links.Add(record);
+                SavePendingLinks(links);
+                return record;
+            }
         }
 
-        private static void SaveBindings(List<TelegramBindingRecord> bindings)
+        private static string BuildLink(PendingLinkRecord record)
         {
-            EnsureStorage();
-            System.IO.File.WriteAllText(BindingsPath, JsonConvert.SerializeObject(bindings, Formatting.Indented));
+            return $"{PublicWebBaseUrl}/{record.Mode}/{record.Token}";
         }
 
-        private static List<PendingLinkRecord> LoadPendingLinks()
+        private static string BuildVoucherActivationLink(string code)
         {
-            EnsureStorage();
-            return JsonConvert.DeserializeObject<List<PendingLinkRecord>>(System.IO.File.ReadAllText(PendingPath)) ?? [];
+            return $"https://brawlhub.example/voucher.html?code={Uri.EscapeDataString(code ?? string.Empty)}";
         }
 
-        private static void SavePendingLinks(List<PendingLinkRecord> links)
+        private static async Task LogBotIdentityAsync()
         {
-            EnsureStorage();
-            System.IO.File.WriteAllText(PendingPath, JsonConvert.SerializeObject(links, Formatting.Indented));
+            try
+            {
+                var info = await BotClient.GetMe();
+                Logger.Success("Telegram bot connected as @" + info.Username);
+            }
+            catch (Exception ex)
+            {
+                Logger.Exception("Failed to fetch Telegram bot identity", ex);
+            }
         }
+
+        private static async Task HandleUpdateAsync(ITelegramBotClient botClient, Update update, CancellationToken cancellationToken)
+        {
+            try
+            {
+                if (update.Type == UpdateType.Message && update.Message?.Text is not null)
+                {
+                    await HandleMessageAsync(botClient, update.Message, cancellationToken);
+                    return;
+                }
+
+                if (update.Type == UpdateType.CallbackQuery && update.CallbackQuery is not null)
+                {
+                    await HandleCallbackAsync(botClient, update.CallbackQuery, cancellationToken);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Exception("Telegram update handler failed", ex);
+            }
+        }
+
+        private static Task HandlePollingErrorAsync(ITelegramBotClient botClient, Exception exception, CancellationToken cancellationToken)
+        {
+            Logger.Error(exception is ApiRequestException apiRequestException
+                ? $"Telegram API Error [{apiRequestException.ErrorCode}]: {apiRequestException.Message}"
+                : exception.ToString());
+            return Task.CompletedTask;
+        }
+
+        private static async Task HandleMessageAsync(ITelegramBotClient botClient, Telegram.Bot.Types.Message message, CancellationToken cancellationToken)
+        {
+            var text = message.Text?.Trim() ?? string.Empty;
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return;
+            }
+
+            var userId = message.From?.Id ?? 0;
+            if (IsAdmin(userId) && TryGetAdminState(userId, out var adminState))
+            {
+                ClearAdminState(userId);
+                await HandleAdminInputAsync(botClient, message, adminState, text, cancellationToken);
+                return;
+            }
+            
+            if (TryGetCreatorConversationState(userId, out var creatorState))
+            {
+                await HandleCreatorConversationInputAsync(botClient, message, creatorState, text, cancellationToken);
+                return;
+            }
+
+            if (text.StartsWith("/start", StringComparison.OrdinalIgnoreCase))
+            {
+                await botClient.SendMessage(
+                    message.Chat.Id,
+                    BuildMainMenuText(message.From),
+                    parseMode: ParseMode.Html,
+                    linkPreviewOptions: LinkPreviewOptions.Disabled,
+                    replyMarkup: BuildMainMenuKeyboard(userId),
+                    cancellationToken: cancellationToken);
+                return;
+            }
+
+            await botClient.SendMessage(
+                message.Chat.Id,
+                "Нажми /start, чтобы открыть меню.",
+                parseMode: ParseMode.Html,
+                cancellationToken: cancellationToken);
+        }
+
     }
 }
