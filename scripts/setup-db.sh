@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Starts MariaDB on 127.0.0.1 and creates the database and user that 003_server/config.json names.
+# Starts MariaDB on 127.0.0.1 and creates the database and user that Server/config.json names.
 set -euo pipefail
 service mariadb start || (mysqld_safe --bind-address=127.0.0.1 >/dev/null 2>&1 &)
 for _ in $(seq 1 30); do mysqladmin ping >/dev/null 2>&1 && break; sleep 1; done

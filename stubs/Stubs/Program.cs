@@ -1,6 +1,6 @@
 // Starts the stand-ins of stubs/ on loopback: the Telegram Bot API (port 8081) and Platega (port 8082).
 // Arguments: --telegram-port N --telegram-token TOKEN --platega-port N --platega-merchant ID --platega-secret SECRET;
-// the defaults match 003_server/config.json.
+// the defaults match Server/config.json.
 using Stubs;
 
 var options = args.Select((value, index) => (value, index)).Where(x => x.value.StartsWith("--"))
