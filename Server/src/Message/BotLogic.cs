@@ -27,7 +27,7 @@ public static partial class TelegramBot
             if (!AdminStates.TryGetValue(adminTelegramId, out AdminInputState? state)) return false;
             if (state.PendingRewardRequestId <= 0) return false;
             CreatorRewardRequests.TryGetValue(state.PendingRewardRequestId, out request);
-            return request != null && string.Equals(request.Status, "pending", StringComparison.OrdinalIgnoreCase);
+            return request != null && string.Equals(request.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase);
         }
     }
 

@@ -187,7 +187,7 @@ public static partial class TelegramBot
                     break;
                 }
 
-                request.Status = "approved";
+                request.Status = CreatorRecordStatus.Approved;
                 request.Decision = rewardResult;
                 request.ReviewedAtUtc = DateTime.UtcNow;
                 request.ReviewedByTelegramId = message.From?.Id ?? 0;

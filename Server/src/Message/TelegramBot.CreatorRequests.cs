@@ -23,7 +23,7 @@ public static partial class TelegramBot
             return;
         }
 
-        if (!CreatorRewardRequests.TryGetValue(requestId, out CreatorRewardRequest? request) || !string.Equals(request.Status, "pending", StringComparison.OrdinalIgnoreCase))
+        if (!CreatorRewardRequests.TryGetValue(requestId, out CreatorRewardRequest? request) || !string.Equals(request.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase))
         {
             await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", true, cancellationToken: cancellationToken);
             return;
@@ -35,7 +35,7 @@ public static partial class TelegramBot
             return;
         }
 
-        request.Status = "approved";
+        request.Status = CreatorRecordStatus.Approved;
         request.Decision = rewardResult;
         request.ReviewedAtUtc = DateTime.UtcNow;
         request.ReviewedByTelegramId = callback.From.Id;
@@ -91,7 +91,7 @@ public static partial class TelegramBot
         SetAccountCreatorLevel(creator.AccountId, 2);
         SyncCreatorCodeFile();
 
-        request.Status = "approved";
+        request.Status = CreatorRecordStatus.Approved;
         request.Decision = "Уровень повышен до суперкреатора";
         request.ReviewedAtUtc = DateTime.UtcNow;
         request.ReviewedByTelegramId = callback.From.Id;
@@ -116,7 +116,7 @@ public static partial class TelegramBot
             return;
         }
 
-        request.Status = "rejected";
+        request.Status = CreatorRecordStatus.Rejected;
         request.Decision = "Отклонено";
         request.ReviewedAtUtc = DateTime.UtcNow;
         request.ReviewedByTelegramId = callback.From.Id;

@@ -30,7 +30,7 @@ namespace Telrarix.Laser.Server.Message
 
             lock (SyncRoot)
             {
-                if (!CreatorApplications.Values.Any(x => x.UserId == callback.From.Id && string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase)))
+                if (!CreatorApplications.Values.Any(x => x.UserId == callback.From.Id && string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase)))
                 {
                     SetCreatorConversationState(callback.From.Id, new CreatorConversationState
                     {
@@ -116,7 +116,7 @@ namespace Telrarix.Laser.Server.Message
 
             lock (SyncRoot)
             {
-                if (!CreatorUpgradeRequests.Values.Any(x => x.UserId == callback.From.Id && string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase)))
+                if (!CreatorUpgradeRequests.Values.Any(x => x.UserId == callback.From.Id && string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase)))
                 {
                     SetCreatorConversationState(callback.From.Id, new CreatorConversationState
                     {
@@ -202,7 +202,7 @@ namespace Telrarix.Laser.Server.Message
                     {
                         draftApplication.ApplicationId = NextCreatorApplicationId++;
                         draftApplication.CreatedAtUtc = DateTime.UtcNow;
-                        draftApplication.Status = "pending";
+                        draftApplication.Status = CreatorRecordStatus.Pending;
                         CreatorApplications[draftApplication.ApplicationId] = draftApplication;
                         SaveCreatorApplications();
                     }
@@ -240,7 +240,7 @@ namespace Telrarix.Laser.Server.Message
                     {
                         rewardDraft.RequestId = NextCreatorRewardRequestId++;
                         rewardDraft.CreatedAtUtc = DateTime.UtcNow;
-                        rewardDraft.Status = "pending";
+                        rewardDraft.Status = CreatorRecordStatus.Pending;
                         CreatorRewardRequests[rewardDraft.RequestId] = rewardDraft;
                         SaveCreatorRewardRequests();
                     }
@@ -306,7 +306,7 @@ namespace Telrarix.Laser.Server.Message
                     {
                         upgradeDraft.RequestId = NextCreatorUpgradeRequestId++;
                         upgradeDraft.CreatedAtUtc = DateTime.UtcNow;
-                        upgradeDraft.Status = "pending";
+                        upgradeDraft.Status = CreatorRecordStatus.Pending;
                         CreatorUpgradeRequests[upgradeDraft.RequestId] = upgradeDraft;
                         SaveCreatorUpgradeRequests();
                     }
@@ -349,7 +349,7 @@ namespace Telrarix.Laser.Server.Message
             lock (SyncRoot)
             {
                 return CreatorProfiles.Values.Any(x => string.Equals(x.CreatorCode, code, StringComparison.OrdinalIgnoreCase) && x.IsActive)
-                    || CreatorApplications.Values.Any(x => string.Equals(x.CreatorCode, code, StringComparison.OrdinalIgnoreCase) && string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase));
+                    || CreatorApplications.Values.Any(x => string.Equals(x.CreatorCode, code, StringComparison.OrdinalIgnoreCase) && string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase));
             }
         }
 
@@ -362,9 +362,9 @@ namespace Telrarix.Laser.Server.Message
         private static string BuildAdminCreatorsMenuText()
         {
             var activeCreatorsCount = CreatorProfiles.Values.Count(x => x.IsActive);
-            var pendingApplicationsCount = CreatorApplications.Values.Count(x => string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase));
-            var pendingRewardsCount = CreatorRewardRequests.Values.Count(x => string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase));
-            var pendingUpgradesCount = CreatorUpgradeRequests.Values.Count(x => string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase));
+            var pendingApplicationsCount = CreatorApplications.Values.Count(x => string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase));
+            var pendingRewardsCount = CreatorRewardRequests.Values.Count(x => string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase));
+            var pendingUpgradesCount = CreatorUpgradeRequests.Values.Count(x => string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase));
 
             return
                 "🎬 <b>Креаторы</b>\n\n" +
@@ -412,7 +412,7 @@ namespace Telrarix.Laser.Server.Message
         private static CreatorRewardRequest[] GetPendingCreatorRewardRequests()
         {
             return CreatorRewardRequests.Values
-                .Where(x => string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase))
+                .Where(x => string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(x => x.CreatedAtUtc)
                 .ToArray();
         }

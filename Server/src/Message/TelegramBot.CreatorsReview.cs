@@ -52,7 +52,7 @@ namespace Telrarix.Laser.Server.Message
         private static async Task ShowAdminCreatorApplicationsAsync(ITelegramBotClient botClient, CallbackQuery callback, CancellationToken cancellationToken)
         {
             var pending = CreatorApplications.Values
-                .Where(x => string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase))
+                .Where(x => string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(x => x.CreatedAtUtc)
                 .Take(10)
                 .ToArray();
@@ -101,7 +101,7 @@ namespace Telrarix.Laser.Server.Message
         private static async Task ShowAdminCreatorUpgradeRequestsAsync(ITelegramBotClient botClient, CallbackQuery callback, CancellationToken cancellationToken)
         {
             var pending = CreatorUpgradeRequests.Values
-                .Where(x => string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase))
+                .Where(x => string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase))
                 .OrderBy(x => x.CreatedAtUtc)
                 .Take(10)
                 .ToArray();
@@ -146,7 +146,7 @@ namespace Telrarix.Laser.Server.Message
 
         private static async Task ApproveCreatorApplicationAsync(ITelegramBotClient botClient, CallbackQuery callback, string applicationIdRaw, CancellationToken cancellationToken)
         {
-            if (!long.TryParse(applicationIdRaw, out var applicationId) || !CreatorApplications.TryGetValue(applicationId, out var application) || !string.Equals(application.Status, "pending", StringComparison.OrdinalIgnoreCase))
+            if (!long.TryParse(applicationIdRaw, out var applicationId) || !CreatorApplications.TryGetValue(applicationId, out var application) || !string.Equals(application.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase))
             {
                 await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", showAlert: true, cancellationToken: cancellationToken);
                 return;
@@ -155,7 +155,7 @@ namespace Telrarix.Laser.Server.Message
             CreatorProfile profile;
             lock (SyncRoot)
             {
-                application.Status = "approved";
+                application.Status = CreatorRecordStatus.Approved;
                 application.ReviewedAtUtc = DateTime.UtcNow;
                 CreatorApplications[applicationId] = application;
                 profile = new CreatorProfile
@@ -206,7 +206,7 @@ namespace Telrarix.Laser.Server.Message
 
             lock (SyncRoot)
             {
-            application.Status = "rejected";
+            application.Status = CreatorRecordStatus.Rejected;
             application.ReviewedAtUtc = DateTime.UtcNow;
             CreatorApplications[applicationId] = application;
             SaveCreatorApplications();
@@ -330,7 +330,7 @@ namespace Telrarix.Laser.Server.Message
                 return;
             }
 
-            request.Status = "rejected";
+            request.Status = CreatorRecordStatus.Rejected;
             request.Decision = "Отклонено";
             request.ReviewedAtUtc = DateTime.UtcNow;
             request.ReviewedByTelegramId = callback.From.Id;

@@ -18,11 +18,11 @@ namespace Telrarix.Laser.Server.Message
 {
     var profile = GetCreatorProfile(telegramId);
     var hasPendingApplication = CreatorApplications.Values.Any(x =>
-        x.UserId == telegramId && string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase));
+        x.UserId == telegramId && string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase));
     var hasPendingReward = CreatorRewardRequests.Values.Any(x =>
-        x.UserId == telegramId && string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase));
+        x.UserId == telegramId && string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase));
     var hasPendingUpgrade = CreatorUpgradeRequests.Values.Any(x =>
-        x.UserId == telegramId && string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase));
+        x.UserId == telegramId && string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase));
 
     if (profile == null || !profile.IsActive)
     {

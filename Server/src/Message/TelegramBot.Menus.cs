@@ -231,7 +231,7 @@ namespace Telrarix.Laser.Server.Message
             CreatorProfile? profile = GetCreatorProfile(telegramId);
             if (profile == null || !profile.IsActive)
             {
-                bool hasPending = CreatorApplications.Values.Any(x => x.UserId == telegramId && string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase));
+                bool hasPending = CreatorApplications.Values.Any(x => x.UserId == telegramId && string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase));
                 return
                     "🎬 <b>Креаторская программа</b>\n\n" +
                     (hasPending
@@ -240,8 +240,8 @@ namespace Telrarix.Laser.Server.Message
                     "После одобрения откроются кабинет креатора, эликсиры и заявки на повышение уровня.";
             }
 
-            bool hasPendingReward = CreatorRewardRequests.Values.Any(x => x.UserId == telegramId && string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase));
-            bool hasPendingUpgrade = CreatorUpgradeRequests.Values.Any(x => x.UserId == telegramId && string.Equals(x.Status, "pending", StringComparison.OrdinalIgnoreCase));
+            bool hasPendingReward = CreatorRewardRequests.Values.Any(x => x.UserId == telegramId && string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase));
+            bool hasPendingUpgrade = CreatorUpgradeRequests.Values.Any(x => x.UserId == telegramId && string.Equals(x.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase));
             TimeSpan refreshIn = GetNextCreatorShopRefreshUtc(DateTime.UtcNow) - DateTime.UtcNow;
 
             return
