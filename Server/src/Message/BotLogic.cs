@@ -191,8 +191,7 @@ public static partial class TelegramBot
 
     private static string BuildAccountTag(long accountId)
     {
-        string raw = LogicLongCodeGenerator.ToCode(accountId);
-        return "#" + raw;
+        return "#" + LogicLongCodeGenerator.ToCode(accountId);
     }
 
     private static string? NormalizeAccountTag(string? tag)

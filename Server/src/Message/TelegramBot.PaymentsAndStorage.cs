@@ -14,7 +14,6 @@ using Telegram.Bot;
 using Telegram.Bot.Polling;
 using Telegram.Bot.Types;
 using Telegram.Bot.Types.ReplyMarkups;
-using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using Telrarix.Laser.Logic.Command.Home;
 using Telrarix.Laser.Logic.Home;

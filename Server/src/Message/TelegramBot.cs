@@ -382,7 +382,7 @@ namespace Telrarix.Laser.Server.Message
 
         private static string BuildVoucherActivationLink(string code)
         {
-            return $"https://brawlhub.example/voucher.html?code={Uri.EscapeDataString(code ?? string.Empty)}";
+            return $"{PublicWebBaseUrl}/voucher.html?code={Uri.EscapeDataString(code ?? string.Empty)}";
         }
 
         private static async Task LogBotIdentityAsync()
