@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Telrarix.Laser.Logic.Command.Home;
 using Telrarix.Laser.Logic.Data.Helper;
 using Telrarix.Laser.Logic.Home;
@@ -47,6 +48,14 @@ public class VoucherTests
 
         Assert.False(VoucherManager.TryRedeemVoucher(home, code, out _, out reason));
         Assert.Equal("voucher-already-used", reason);
+
+        (home, account) = Home();
+        code = NewVoucher("skin=4");
+        var vouchers = JsonConvert.DeserializeObject<List<VoucherManager.VoucherDefinition>>(File.ReadAllText(LogicHelperConfig.vouchersPath));
+        vouchers.Single(v => v.Voucher == code).Items[0].Multiplier = 3;
+        File.WriteAllText(LogicHelperConfig.vouchersPath, JsonConvert.SerializeObject(vouchers));
+        Assert.True(VoucherManager.TryRedeemVoucher(home, code, out command, out reason), reason);
+        Assert.Equal(2, command.DeliveryUnits.Count);
     }
 
     [Fact]

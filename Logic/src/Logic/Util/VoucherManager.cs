@@ -311,6 +311,9 @@ namespace Telrarix.Laser.Logic.Util
             if (!TryGetSkinCharacter(skin, out var skinCharacter))
                 return false;
 
+            if (command.DeliveryUnits.Any(u => u.Drops.Any(d => d.SkinGlobalId == skin.GetGlobalId())))
+                return false;
+
             if (!homeMode.Avatar.HasHero(skinCharacter.GetGlobalId()) && !TryAddSpecificBrawler(homeMode, command, skinCharacter.GetGlobalId()))
                 return false;
 
