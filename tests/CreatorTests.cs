@@ -76,7 +76,15 @@ public class CreatorTests
         long other = Bot.NewUser();
         Bot.Bind(other);
         string rejected = NewCode();
+        long late = Bot.NewUser();
+        Bot.Bind(late);
+        Bot.Send(late, "/start");
+        Bot.Press(late, "creator:menu");
+        Bot.Press(late, "creator:apply");
+        Say(late, rejected);
+        Say(late, "https://www.youtube.com/@" + rejected);
         Apply(other, rejected);
+        Assert.Contains("Такой код уже занят", Say(late, "Same code"));
         Bot.Send(Bot.Admin, "/start");
         Bot.Press(Bot.Admin, "admin:menu");
         Assert.Contains("Заявок:", Bot.Text(Bot.Press(Bot.Admin, "admin:creators:menu")));
@@ -111,8 +119,10 @@ public class CreatorTests
         Assert.Equal("Заявка не найдена.", Bot.LastAnswer(Bot.Press(Bot.Admin, grant, Bot.LastMessageId(Bot.Chat(Bot.Admin)))));
 
         SendVideo("third");
-        Bot.Press(Bot.Admin, AdminButton("youtu.be/third", "admin:reward:reject:"));
+        string reject = AdminButton("youtu.be/third", "admin:reward:reject:");
+        Bot.Press(Bot.Admin, reject);
         Bot.WaitForMessage(user, "Заявка на эликсиры отклонена");
+        Assert.Equal("Заявка не найдена.", Bot.LastAnswer(Bot.Press(Bot.Admin, reject, Bot.LastMessageId(Bot.Chat(Bot.Admin)))));
 
         Bot.Send(user, "/start");
         string profile = Bot.Text(Bot.Press(user, "creator:menu")) + Bot.Text(Bot.Press(user, "creator:profile"));
@@ -145,8 +155,13 @@ public class CreatorTests
 
         AskUpgrade("second try");
         Assert.Contains("Подписчики:</b> 12000", Bot.Text(Bot.Chat(Bot.Admin)));
+        Bot.Press(user, "creator:reward:new");
+        Assert.Equal("Заявка уже ожидает проверки.", Bot.LastAnswer(Bot.Press(user, "creator:upgrade:new")));
+        Assert.Contains("коротко опиши материал", Say(user, "https://youtu.be/meanwhile"));
+        string reject = AdminButton("second try", "admin:upgrade:reject:");
         Bot.Press(Bot.Admin, AdminButton("second try", "admin:upgrade:approve:"));
         Bot.WaitForMessage(user, "Твой уровень повышен до <b>суперкреатора</b>");
+        Assert.Equal("Заявка не найдена.", Bot.LastAnswer(Bot.Press(Bot.Admin, reject, Bot.LastMessageId(Bot.Chat(Bot.Admin)))));
         Assert.Equal(2, TestServer.Stored(account.AccountId).Avatar.CreatorLevel);
         Assert.Contains($"\"Code\": \"{code}\",\n    \"Gems\": 50", CreatorsFile().ReplaceLineEndings("\n"));
     }

@@ -73,7 +73,7 @@ public static partial class TelegramBot
 
     private static async Task ApproveCreatorUpgradeRequestAsync(ITelegramBotClient botClient, CallbackQuery callback, string requestIdRaw, CancellationToken cancellationToken)
     {
-        if (!long.TryParse(requestIdRaw, out long requestId) || !CreatorUpgradeRequests.TryGetValue(requestId, out CreatorUpgradeRequest? request))
+        if (!long.TryParse(requestIdRaw, out long requestId) || !CreatorUpgradeRequests.TryGetValue(requestId, out CreatorUpgradeRequest? request) || !string.Equals(request.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase))
         {
             await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", true, cancellationToken: cancellationToken);
             return;
@@ -110,7 +110,7 @@ public static partial class TelegramBot
 
     private static async Task RejectCreatorUpgradeRequestAsync(ITelegramBotClient botClient, CallbackQuery callback, string requestIdRaw, CancellationToken cancellationToken)
     {
-        if (!long.TryParse(requestIdRaw, out long requestId) || !CreatorUpgradeRequests.TryGetValue(requestId, out CreatorUpgradeRequest? request))
+        if (!long.TryParse(requestIdRaw, out long requestId) || !CreatorUpgradeRequests.TryGetValue(requestId, out CreatorUpgradeRequest? request) || !string.Equals(request.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase))
         {
             await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", true, cancellationToken: cancellationToken);
             return;

@@ -132,7 +132,7 @@ namespace Telrarix.Laser.Server.Message
                 }
             }
 
-            if (!TryGetCreatorConversationState(callback.From.Id, out _))
+            if (!TryGetCreatorConversationState(callback.From.Id, out var upgradeState) || upgradeState.DraftUpgrade == null)
             {
                 await botClient.AnswerCallbackQuery(callback.Id, "Заявка уже ожидает проверки.", showAlert: true, cancellationToken: cancellationToken);
                 return;
@@ -200,6 +200,13 @@ namespace Telrarix.Laser.Server.Message
 
                     lock (SyncRoot)
                     {
+                        if (IsCreatorCodeTaken(draftApplication.CreatorCode))
+                        {
+                            state.Mode = "creator_apply_code";
+                            responseText = "❌ Такой код уже занят. Отправь другой код креатора.";
+                            break;
+                        }
+
                         draftApplication.ApplicationId = NextCreatorApplicationId++;
                         draftApplication.CreatedAtUtc = DateTime.UtcNow;
                         draftApplication.Status = CreatorRecordStatus.Pending;

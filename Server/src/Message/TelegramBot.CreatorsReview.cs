@@ -198,7 +198,7 @@ namespace Telrarix.Laser.Server.Message
 
         private static async Task RejectCreatorApplicationAsync(ITelegramBotClient botClient, CallbackQuery callback, string applicationIdRaw, CancellationToken cancellationToken)
         {
-            if (!long.TryParse(applicationIdRaw, out var applicationId) || !CreatorApplications.TryGetValue(applicationId, out var application))
+            if (!long.TryParse(applicationIdRaw, out var applicationId) || !CreatorApplications.TryGetValue(applicationId, out var application) || !string.Equals(application.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase))
             {
                 await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", showAlert: true, cancellationToken: cancellationToken);
                 return;
@@ -324,7 +324,7 @@ namespace Telrarix.Laser.Server.Message
 
         private static async Task RejectCreatorRewardRequestAsync(ITelegramBotClient botClient, CallbackQuery callback, string requestIdRaw, CancellationToken cancellationToken)
         {
-            if (!long.TryParse(requestIdRaw, out var requestId) || !CreatorRewardRequests.TryGetValue(requestId, out var request))
+            if (!long.TryParse(requestIdRaw, out var requestId) || !CreatorRewardRequests.TryGetValue(requestId, out var request) || !string.Equals(request.Status, CreatorRecordStatus.Pending, StringComparison.OrdinalIgnoreCase))
             {
                 await botClient.AnswerCallbackQuery(callback.Id, "Заявка не найдена.", showAlert: true, cancellationToken: cancellationToken);
                 return;
