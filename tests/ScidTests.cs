@@ -74,6 +74,7 @@ public class ScidTests
         string pin = Pin(email);
 
         Assert.Equal("invalid_pin", Error(Api("account/create.confirm", new { email, pin = pin == "000000" ? "111111" : "000000" })));
+        Assert.Equal("invalid_pin", Error(Api("account/login.validate", new { email, pin })));
         JsonElement data = Api("account/create.confirm", new { email, pin }).GetProperty("data");
         Assert.StartsWith("scid_", data.GetProperty("scid").GetString());
         SCIDAccount account = SCIDBase.LoadByToken(data.GetProperty("scidToken").GetString());

@@ -36,7 +36,7 @@ namespace Telrarix.Laser.Server.SCID
         {
             if (!Sessions.TryGetValue(identity, out SCIDSession session) || session.ExpiresAt <= DateTime.UtcNow || session.Registration != registration)
             {
-                Sessions.TryRemove(identity, out _);
+                if (session?.Registration == registration) Sessions.TryRemove(identity, out _);
                 return false;
             }
 
