@@ -52,6 +52,18 @@ public class ShopTests
         Assert.Contains("ожидает оплаты", Bot.Text(check));
         Assert.Equal(0, TestServer.Stored(account.AccountId).Avatar.Diamonds);
 
+        string platega = TestServer.Config.PlategaBaseUrl;
+        TestServer.Config.PlategaBaseUrl = platega + "/missing";
+        try
+        {
+            Bot.Press(user, "shop:check:" + paymentId);
+            Bot.WaitForMessage(user, "Platega не дала статус платежа.");
+        }
+        finally
+        {
+            TestServer.Config.PlategaBaseUrl = platega;
+        }
+
         Bot.Press(user, "shop:menu");
         string payments = Bot.Text(Bot.Press(user, "shop:payments"));
         Assert.Contains(paymentId[..8], payments);

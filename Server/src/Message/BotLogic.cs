@@ -417,14 +417,14 @@ public static partial class TelegramBot
         catch (Exception exception)
         {
             Logger.Exception("Failed to check Platega payment", exception);
-            await botClient.AnswerCallbackQuery(callback.Id, "Ошибка проверки платежа.", showAlert: true, cancellationToken: cancellationToken);
+            await botClient.SendMessage(callback.From.Id, "Ошибка проверки платежа.", cancellationToken: cancellationToken);
             return;
         }
 
         if (!response.IsSuccessStatusCode)
         {
             Logger.Warning($"Platega check payment failed: {(int)response.StatusCode} {responseBody}");
-            await botClient.AnswerCallbackQuery(callback.Id, "Platega не дала статус платежа.", showAlert: true, cancellationToken: cancellationToken);
+            await botClient.SendMessage(callback.From.Id, "Platega не дала статус платежа.", cancellationToken: cancellationToken);
             return;
         }
 
@@ -450,7 +450,7 @@ public static partial class TelegramBot
                     PaymentStates[paymentId] = paymentState;
                     SavePaymentStates();
                 }
-                await botClient.AnswerCallbackQuery(callback.Id, "Платёж подтверждён, но зачисление не удалось.", showAlert: true, cancellationToken: cancellationToken);
+                await botClient.SendMessage(callback.From.Id, "Платёж подтверждён, но зачисление не удалось.", cancellationToken: cancellationToken);
                 return;
             }
 
