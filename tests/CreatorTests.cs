@@ -34,12 +34,18 @@ public class CreatorTests
 
     private static void Apply(long user, string code)
     {
+        StartApplication(user, code);
+        Assert.Contains("Заявка отправлена", Say(user, "Videos every week"));
+    }
+
+    /// <summary>Goes through the application's code and platform steps; the note that sends it is left to the caller.</summary>
+    private static void StartApplication(long user, string code)
+    {
         Bot.Send(user, "/start");
         Bot.Press(user, "creator:menu");
         Bot.Press(user, "creator:apply");
         Say(user, code);
         Say(user, "https://www.youtube.com/@" + code);
-        Assert.Contains("Заявка отправлена", Say(user, "Videos every week"));
     }
 
     [Fact]
@@ -78,11 +84,7 @@ public class CreatorTests
         string rejected = NewCode();
         long late = Bot.NewUser();
         Bot.Bind(late);
-        Bot.Send(late, "/start");
-        Bot.Press(late, "creator:menu");
-        Bot.Press(late, "creator:apply");
-        Say(late, rejected);
-        Say(late, "https://www.youtube.com/@" + rejected);
+        StartApplication(late, rejected);
         Apply(other, rejected);
         Assert.Contains("Такой код уже занят", Say(late, "Same code"));
         Bot.Send(Bot.Admin, "/start");
